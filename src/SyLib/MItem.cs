@@ -30,7 +30,7 @@ namespace SyLib
         /// Children are copied deeply, and matrices are copied as MMatrix so that they stay
         /// matrices. Brackets is not copied; a copy starts with the default value.
         /// </summary>
-        public MItem(MItem[] items, string Text, MItemType Type, MItemOrigin Origin, bool Negative, bool Inverse)
+        public MItem(MItem[] items, string Text, MItemType Type, MItemOrigin Origin, bool Negative = false, bool Inverse = false)
         {
             this.items = new MItem[items.Length];
 
@@ -335,7 +335,7 @@ namespace SyLib
         /// <param name="Origin">встроено/производно</param>
         /// <param name="Negative">статус унарного минуса</param>
         /// <returns></returns>
-        public static MItem Create(MItem[] Items, string Text, MItemType Type, MItemOrigin Origin, bool Negative, bool Inverse)
+        public static MItem Create(MItem[] Items, string Text, MItemType Type, MItemOrigin Origin, bool Negative = false, bool Inverse = false)
         {
             // A Mat function with more than two arguments becomes an MMatrix. Otherwise a plain
             // MItem is built.
