@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 
 namespace ioman
@@ -29,16 +28,9 @@ namespace ioman
         protected int prior;
 
         /// <summary>
-        /// What each entry of stack is, in the same order: an operator's priority, or a mark below.
+        /// One entry for each open bracket: true where it opens the arguments of a function call.
         /// </summary>
-        private Stack marks = new Stack();
-        private const int Bracket = -1;
-        private const int CallBracket = -2;
-        private const int Call = -3;
-        /// <summary>
-        /// A prefix operator binds tighter than * and looser than ^: -a*b is (-a)*b, -x^2 is -(x^2).
-        /// </summary>
-        private const int Prefix = 9;
+        private Stack calls = new Stack();
         private const string Operators = "+-*/^!±%†≡≠<≤>≥";
 
         #region Hooks
@@ -84,7 +76,8 @@ namespace ioman
 
         /// <summary>
         /// Reads the formula. Binary operators of equal priority group from the left, except ^
-        /// which groups from the right; - ± % may stand before an operand, ! after it.
+        /// which groups from the right. - ± % may stand before an operand, with the priority of
+        /// their binary form (-a*b is -(a*b), -a+b is (-a)+b); ! stands after it.
         /// </summary>
         /// <param name="value">The formula text.</param>
         /// <returns>The result stack, whose top is the tree of the whole formula.</returns>
@@ -131,11 +124,8 @@ namespace ioman
                     // in stk from one.
                     if (next < value.Length && value[next] == '(')
                     {
-                        string bracket = "(";
                         PushFunction(ref name);
-                        Mark(Call);
-                        PushBracket(ref bracket);
-                        Mark(CallBracket);
+                        OpenBracket(true);
                         stk.Push(1);
                         i = next + 1;
                     }
@@ -147,27 +137,24 @@ namespace ioman
                 }
                 else if (c == '(')
                 {
-                    string bracket = "(";
                     Expect(operand);
-                    PushBracket(ref bracket);
-                    Mark(Bracket);
+                    OpenBracket(false);
                     i++;
                 }
                 else if (c == ')' || c == LangSelection.fun)
                 {
                     Expect(!operand);
-                    while (marks.Count > 0 && (int)marks.Peek() > 0)
-                        Unwind();
-                    if (marks.Count == 0 || (c != ')' && (int)marks.Peek() != CallBracket))
+                    while (prior > 0)
+                        PushFromStack();
+                    if (calls.Count == 0 || (c != ')' && !(bool)calls.Peek()))
                         throw new SSException(Error.BadOperand);
                     if (c == ')')
                     {
                         // The bracket of a call closes its argument list, then the call itself is
                         // unwound with its arguments.
-                        bool call = (int)marks.Peek() == CallBracket;
-                        Unwind();
-                        if (call)
-                            Unwind();
+                        PushFromStack();
+                        if ((bool)calls.Pop())
+                            PushFromStack();
                     }
                     else
                     {
@@ -185,8 +172,7 @@ namespace ioman
                         // Postfix: it takes the operand just read.
                         Expect(!operand);
                         PushOperator(ref op, 1);
-                        Mark(Priority(op));
-                        Unwind();
+                        PushFromStack();
                     }
                     else if (operand)
                     {
@@ -196,15 +182,15 @@ namespace ioman
                         if (c != '-' && c != '±' && c != '%')
                             throw new SSException(Error.BadOperand);
                         PushOperator(ref op, 1);
-                        Mark(Prefix);
+                        prior = Priority(op);
                     }
                     else
                     {
                         int p = Priority(op);
                         while (prior > p || (prior == p && c != '^'))
-                            Unwind();
+                            PushFromStack();
                         PushOperator(ref op, 2);
-                        Mark(p);
+                        prior = p;
                         operand = true;
                     }
                 }
@@ -214,12 +200,10 @@ namespace ioman
                 }
             }
             Expect(!operand);
-            while (marks.Count > 0)
-            {
-                if ((int)marks.Peek() < 0)
-                    throw new SSException(Error.BadOperand);
-                Unwind();
-            }
+            while (prior > 0)
+                PushFromStack();
+            if (calls.Count > 0)
+                throw new SSException(Error.BadOperand);
             return result;
         }
 
@@ -229,21 +213,12 @@ namespace ioman
                 throw new SSException(Error.BadOperand);
         }
 
-        private void Mark(int mark)
+        private void OpenBracket(bool call)
         {
-            marks.Push(mark);
-            prior = Math.Max(mark, 0);
-        }
-
-        /// <summary>
-        /// Unwinds the top of stack. prior is then taken from the marks, which know a prefix
-        /// operator's own priority where its text gives that of the binary one.
-        /// </summary>
-        private void Unwind()
-        {
-            marks.Pop();
-            PushFromStack();
-            prior = marks.Count > 0 ? Math.Max((int)marks.Peek(), 0) : 0;
+            string bracket = "(";
+            PushBracket(ref bracket);
+            calls.Push(call);
+            prior = 0;
         }
     }
 }
