@@ -1251,7 +1251,7 @@ public class Expression : Conversion
                 item1 = 0;
             }
 
-            if (item1.Text != Function.Arccos && item.Negative)
+            if (item.Negative && item1 != ArcCos(item))
             {
                 item1 = GetCorner180() - item1;
             }
@@ -1459,7 +1459,7 @@ public class Expression : Conversion
                 item1 = GetCorner180() / 2;
             }
 
-            if (item1.Text != Function.Arcctg && item.Negative)
+            if (item.Negative && item1 != ArcCtg(item))
             {
                 item1 = GetCorner180() - item1;
             }
@@ -1478,11 +1478,12 @@ public class Expression : Conversion
     {
         if (item1.Text == "^" && item2.Text == "^" &&
             item1.Negative == item2.Negative && item1.Items.Length == 2 &&
-            item2.Items.Length == 2 && item1.Items[1].Text == "2" &&
-            item2.Items[1].Text == "2")
+            item2.Items.Length == 2 && item1.Items[1] == 2 &&
+            item2.Items[1] == 2 && !item1.Inverse && !item2.Inverse)
         {
             if (((item1.Items[0].Text == Function.Sin && item2.Items[0].Text == Function.Cos) ||
                (item1.Items[0].Text == Function.Cos && item2.Items[0].Text == Function.Sin)) &&
+                !item1.Items[0].Inverse && !item2.Items[0].Inverse &&
                 item1.Items[0].Items[0].MathEqual(item2.Items[0].Items[0]))
             {
                 return (!item1.Negative ? 1 : -1);
@@ -1500,7 +1501,7 @@ public class Expression : Conversion
     /// <returns>MItem.</returns>
     private static MItem SimplifySummaOfArcSinAndArcCos(MItem item1, MItem item2)
     {
-        if (item1.Negative == item2.Negative)
+        if (item1.Negative == item2.Negative && !item1.Inverse && !item2.Inverse)
         {
             if (((item1.Text == Function.Arcsin && item2.Text == Function.Arccos) ||
                 (item1.Text == Function.Arccos && item2.Text == Function.Arcsin)) &&
@@ -1521,7 +1522,7 @@ public class Expression : Conversion
     /// <returns>MItem.</returns>
     private static MItem SimplifySummaOfArcTgAndArcCtg(MItem item1, MItem item2)
     {
-        if (item1.Negative == item2.Negative)
+        if (item1.Negative == item2.Negative && !item1.Inverse && !item2.Inverse)
         {
             if (((item1.Text == Function.Arctg && item2.Text == Function.Arcctg) ||
                 (item1.Text == Function.Arcctg && item2.Text == Function.Arctg)) &&
@@ -1544,7 +1545,7 @@ public class Expression : Conversion
     {
         if (((item1.Text == Function.Tg && item2.Text == Function.Ctg) ||
             (item1.Text == Function.Ctg && item2.Text == Function.Tg)) &&
-            item1.Items[0].MathEqual(item2.Items[0]))
+            item1.Inverse == item2.Inverse && item1.Items[0].MathEqual(item2.Items[0]))
         {
             return (item1.Negative != item2.Negative ? -1 : 1);
         }
@@ -1564,7 +1565,7 @@ public class Expression : Conversion
             double db = Math.Abs(item.ToNumber());
             return new MItem(db.ToString());
         }
-        else if (item.Inverse && item.Origin == MItemOrigin.BuiltIn)
+        else if (item.Inverse && item.Origin == MItemOrigin.BuiltIn && item.Type == MItemType.Operand)
         {
             // A built-in reciprocal is returned with its sign dropped. GetItemWithOptions(true,
             // false) keeps the Inverse flag.
@@ -1663,12 +1664,11 @@ public class Expression : Conversion
             double db = Math.Floor(item.ToNumber());
             return new MItem(db.ToString());
         }
-        else if (item.Inverse && item.Origin == MItemOrigin.BuiltIn)
+        else if (item.Inverse && item.Origin == MItemOrigin.BuiltIn && item.Type == MItemType.Operand)
         {
-            // For a built-in reciprocal 1/n, floor(n) is computed and the Inverse flag is kept,
-            // giving 1/floor(n).
+            // For a built-in reciprocal 1/n, floor(1/n) is computed as a plain number.
             return new MItem(new MItem[0], MathMethods.NumberToString(Math.Floor(1.0 / Convert.ToDouble(item.Text))),
-                   MItemType.Operand, MItemOrigin.BuiltIn, item.Negative, item.Inverse);
+                   MItemType.Operand, MItemOrigin.BuiltIn, item.Negative, false);
         }
         else
         {
@@ -1715,6 +1715,8 @@ public class Expression : Conversion
     {
         if (item == 0)
             throw new SSException((Error)58);
+        if (item.Inverse)
+            return -Ln(item.GetItemWithOptions(false, true));
 
         if (item.Text == "^")
         {
@@ -1752,6 +1754,8 @@ public class Expression : Conversion
     {
         if (item == 0)
             throw new SSException((Error)58);
+        if (item.Inverse)
+            return -Lg(item.GetItemWithOptions(false, true));
 
         if (item.Text == "^")
             return item[1] * Lg(!item.Negative ? item[0] : -item[0]);
@@ -2086,8 +2090,8 @@ public class Expression : Conversion
     /// <returns>MItem.</returns>
     public static MItem A2t(MItem item)
     {
-        MItem item1 = new MItem();
-        MItem item2 = new MItem();
+        MItem item1 = item[0];
+        MItem item2 = item[1];
 
         return (item1 * (Cos(item2) + new MItem("i") * Sin(item2)));
     }
