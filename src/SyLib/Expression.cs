@@ -188,9 +188,8 @@ public class Expression : Conversion
     /// <returns>MItem.</returns>
     private static MItem Diff_Nthroot(MItem Item, MItem Variable)
     {
-        // Items[1] is the root degree. It appears both as a factor and, reduced by one, inside the
-        // root.
-        return Differentiate(Item.Items[0], Variable) / (Item.Items[1] * Nthroot(Item.Items[0], Item.Items[1] - 1));
+        // Items[1] is the root degree n: (u^(1/n))' = u'/(n·u^((n-1)/n)).
+        return Differentiate(Item.Items[0], Variable) / (Item.Items[1] * (Item.Items[0] ^ ((Item.Items[1] - 1) / Item.Items[1])));
     }
 
     /// <summary>
@@ -601,7 +600,8 @@ public class Expression : Conversion
         else if (item.Text == Function.El && item.Items.Length == 2 && item.Items[1].IsNumber() && Variable.Text == item.Text &&
                 Variable.Items.Length == item.Items.Length && Variable.Items[1].IsNumber())
         {
-            item1 = Variable == item ? 1 : 0;
+            // The sign is left to Differentiate, which applies it to the result.
+            item1 = Variable == item.GetItemWithOptions(true, false) ? 1 : 0;
         }
         else
         {
