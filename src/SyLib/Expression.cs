@@ -3116,10 +3116,10 @@ public class Expression : Conversion
         }
         #endregion
 
-        // The node's own inverse flag and sign are applied on top of the simplified result,
-        // because the case handlers ignore them.
-        result.Inverse = !item.Inverse ? result.Inverse : !result.Inverse;
-        if (item.Negative)
+        // The node's own inverse flag and sign are applied on top of a new result, because the
+        // case handlers ignore them; a node that is kept as it is has them already.
+        result.Inverse = !item.Inverse || (object)result == (object)item ? result.Inverse : !result.Inverse;
+        if (item.Negative && (object)result != (object)item)
             result = -result;
 
         return result;

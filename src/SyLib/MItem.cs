@@ -262,8 +262,7 @@ namespace SyLib
                 return false;
             }
             if (this.Text != "+" &&
-                this.Text != "*" &&
-                this.Text != value.Text)
+                this.Text != "*")
             {
                 return (this == value);
             }
@@ -950,7 +949,8 @@ namespace SyLib
                     {
                         return new MItem(new MItem[0], "∞", MItemType.Operand, MItemOrigin.UserDefined, c1.Negative, false);
                     }
-                    return (MItem)0;
+                    // 1/∞ is 0, so the other term is the sum.
+                    return new MItem(c2);
                 }
                 if (c2.Text == "∞" && c2.Type == MItemType.Operand)
                 {
@@ -958,7 +958,7 @@ namespace SyLib
                     {
                         return new MItem(new MItem[0], "∞", MItemType.Operand, MItemOrigin.UserDefined, c2.Negative, false);
                     }
-                    return (MItem)0;
+                    return new MItem(c1);
                 }
             }
             #endregion
@@ -1513,11 +1513,11 @@ namespace SyLib
                 if (c1.Negative)
                 {
                     Binder.Negative = false;
-                    c1[0].Negative = !c1[0].Negative;
+                    Binder[0].Negative = !Binder[0].Negative;
                 }
                 for (int i = 0; i < c1.Items.Length; i++)
                 {
-                    Binder[i] = c1[i] ^ c2;
+                    Binder[i] = Binder[i] ^ c2;
                 }
                 return Binder;
             }

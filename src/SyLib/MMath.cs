@@ -16,6 +16,11 @@ namespace SyLib
 			// at least 2. Anything else is returned as an unchanged sum.
 			if (c1.Text == "^" && c2.Text == "^" && c1[1] == c2[1] && c1[1].IsNumber() && c1[1].GetItemWithOptions(true, false).ToNumber() >= 2)
 			{
+				// Two negative terms factor as the negated sum of their magnitudes.
+				if (c1.Negative && c2.Negative)
+				{
+					return -Factor(-c1, -c2);
+				}
 				MItem left;
 				MItem right;
 				bool isDifference;
