@@ -3349,7 +3349,7 @@ public class Expression : Conversion
                 result = it;
             }
         }
-        else if (item.Text == Function.Vminor && item.Items.Length == 1)
+        else if (item.Text == Function.Vminor && item.Items.Length == 3)
         {
             item.Items[0] = Simplify(item.Items[0]);
             if (item.Items[0] is MMatrix)
@@ -3360,12 +3360,12 @@ public class Expression : Conversion
             {
                 MItem it = SyLib.MItem.Create(new MItem[]
                 { item.Items[0] }, item.Text, MItemType.Function, MItemOrigin.Undefined);
-                it.Items = SyLib.MItem.ItemsAddRange(it.Items, Simplify(item.Items[1]).Items);
-                it.Items = SyLib.MItem.ItemsAddRange(it.Items, Simplify(item.Items[2]).Items);
+                it.Items = SyLib.MItem.ItemsAddRange(it.Items, new MItem[] { Simplify(item.Items[1]) });
+                it.Items = SyLib.MItem.ItemsAddRange(it.Items, new MItem[] { Simplify(item.Items[2]) });
                 result = it;
             }
         }
-        else if (item.Text == Function.Minor && item.Items.Length == 1)
+        else if (item.Text == Function.Minor && item.Items.Length == 3)
         {
             item.Items[0] = Simplify(item.Items[0]);
             if (item.Items[0] is MMatrix)
@@ -3376,12 +3376,12 @@ public class Expression : Conversion
             {
                 MItem it = SyLib.MItem.Create(new MItem[]
                 { item.Items[0] }, item.Text, MItemType.Function, MItemOrigin.Undefined);
-                it.Items = SyLib.MItem.ItemsAddRange(it.Items, Simplify(item.Items[1]).Items);
-                it.Items = SyLib.MItem.ItemsAddRange(it.Items, Simplify(item.Items[2]).Items);
+                it.Items = SyLib.MItem.ItemsAddRange(it.Items, new MItem[] { Simplify(item.Items[1]) });
+                it.Items = SyLib.MItem.ItemsAddRange(it.Items, new MItem[] { Simplify(item.Items[2]) });
                 result = it;
             }
         }
-        else if (item.Text == Function.Alg && item.Items.Length == 1)
+        else if (item.Text == Function.Alg && item.Items.Length == 3)
         {
             item.Items[0] = Simplify(item.Items[0]);
             if (item.Items[0] is MMatrix)
@@ -3392,8 +3392,8 @@ public class Expression : Conversion
             {
                 MItem it = SyLib.MItem.Create(new MItem[]
                 { item.Items[0] }, item.Text, MItemType.Function, MItemOrigin.Undefined);
-                it.Items = SyLib.MItem.ItemsAddRange(it.Items, Simplify(item.Items[1]).Items);
-                it.Items = SyLib.MItem.ItemsAddRange(it.Items, Simplify(item.Items[2]).Items);
+                it.Items = SyLib.MItem.ItemsAddRange(it.Items, new MItem[] { Simplify(item.Items[1]) });
+                it.Items = SyLib.MItem.ItemsAddRange(it.Items, new MItem[] { Simplify(item.Items[2]) });
                 result = it;
             }
         }

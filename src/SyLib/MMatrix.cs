@@ -208,6 +208,22 @@ namespace SyLib
 						else { rev = (MItem)0; rev1[p5, p4] = rev; rev2[p5, p4] = rev; }
 					}
 			for (n = 0; n < rows; ++n)
+			{
+				// For the rank, a column that is zero from row n down holds no pivot: the first later
+				// column that has one is swapped in, which leaves the rank as it is.
+				for (k = n; action == Function.Rank && k < cols; ++k)
+				{
+					for (j = n; j < rows && rev1[j, k].ToString() == "0"; ++j) { }
+					if (j < rows)
+					{
+						for (j = 0; j < rows; ++j)
+						{
+							rev = rev1[j, n]; rev1[j, n] = rev1[j, k]; rev1[j, k] = rev;
+							rev2[j, n] = rev1[j, n]; rev2[j, k] = rev1[j, k];
+						}
+						break;
+					}
+				}
 				for (i = n + 1; i < rows; ++i)
 					if (rev2[i, n].ToString() == "0") continue;
 					else if (rev1[n, n].ToString() == "0")
@@ -227,11 +243,15 @@ namespace SyLib
 							}
 							else continue;
 					else rev1 = Gauss(rev1, rev2, i, n, cols, rows, n);
+			}
 			for (l = 0; l < rows; ++l)
 				det *= rev1[l, l];
 			// Gauss scales each eliminated row by the pivot without dividing, so detrev collects
 			// those factors and the product of the diagonal is divided by them here.
 			det /= detrev;
+			// Each row of a negative matrix carries its minus into the determinant or minor.
+			if (this.negative && rows % 2 != 0)
+				det = -det;
 			if (action == Function.Det)
 				return null;
 			if (action == Function.Invert || action == Function.Rank)
@@ -650,11 +670,12 @@ namespace SyLib
 				jp = j;
 				for (i = j + 1; i <= m - 1; i++)
 				{
-					// Magnitude pivoting works only when both entries are numeric; symbolic
-					// entries keep the current pivot.
-					if (a[i, j].IsNumber() &&
+					// Magnitude pivoting works only when both entries are numeric; otherwise a
+					// zero pivot is swapped for the first nonzero entry below it.
+					if ((a[i, j].IsNumber() &&
 						a[jp, j].IsNumber() &&
-						System.Math.Abs(a[i, j].ToNumber()) > Math.Abs(a[jp, j].ToNumber()))
+						System.Math.Abs(a[i, j].ToNumber()) > Math.Abs(a[jp, j].ToNumber())) ||
+						(a[jp, j] == (MItem)0 && a[i, j] != (MItem)0))
 					{
 						jp = i;
 					}
@@ -695,7 +716,7 @@ namespace SyLib
 		}
 		public static MItem operator +(MMatrix c1, MMatrix c2)
 		{
-			if (c1.Items.Length == c2.Items.Length)
+			if (c1.Rows == c2.Rows && c1.Cols == c2.Cols)
 			{
 				// Signs are handled by the matrix flags: result elements are differences when
 				// exactly one operand is negative, and the result is negative only when both are.
@@ -719,13 +740,13 @@ namespace SyLib
 			MMatrix result = new MMatrix(c1.Negative && c2.Negative, false, c2.Rows, c2.Cols);
 			if (c1.Negative == c2.Negative)
 				for (int i = c2.Items.Length - 3; i >= 0; --i)
-					result[i] = c1 + c2[i];
+					result[i] = c1.GetItemWithOptions(true, false) + c2[i];
 			else if (c2.Negative)
 				for (int i = c2.Items.Length - 3; i >= 0; --i)
 					result[i] = c1 - c2[i];
 			else if (c1.Negative)
 				for (int i = c2.Items.Length - 3; i >= 0; --i)
-					result[i] = c2[i] - c1;
+					result[i] = c2[i] - c1.GetItemWithOptions(true, false);
 			return result;
 		}
 		public static MItem operator +(MMatrix c1, MItem c2)
@@ -759,6 +780,8 @@ namespace SyLib
 				MItem result = (MItem)0;
 				for (int i = 0; i < c11.Rows; i++)
 					result += realc1[i, 0] * realc2[i, 0];
+				if (realc1.Negative != realc2.Negative)
+					result = -result;
 				return result;
 			}
 			else if (realc1.Cols == realc2.Rows)
