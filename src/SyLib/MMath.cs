@@ -470,10 +470,17 @@ namespace SyLib
 			MItemList numeratorBases = new MItemList();
 			MItemList denominatorExponents = new MItemList();
 			MItemList denominatorBases = new MItemList();
+			bool negative = item.Negative;
 			// Every factor adds one entry to all four lists, with 1 as filler, so the numerator
 			// and denominator lists stay the same length and index n can be read from both.
 			for (int i = 0; i < item.Items.Length; i++)
 			{
+				// A power enters the lists as its base and exponent, so its own minus moves onto
+				// the product.
+				if (item[i].Text == "^" && item[i].Negative)
+				{
+					negative = !negative;
+				}
 				if (!item[i].Inverse)
 				{
 					if (item[i].Text != "^")
@@ -611,7 +618,7 @@ namespace SyLib
 			}
 			// The inversion and sign of the original product are carried over to the result.
 			result.Inverse = (!item.Inverse ? result.Inverse : !result.Inverse);
-			result.Negative = (!item.Negative ? result.Negative : !result.Negative);
+			result.Negative = (!negative ? result.Negative : !result.Negative);
 			return result;
 		}
 
