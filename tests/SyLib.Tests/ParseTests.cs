@@ -16,6 +16,8 @@ public class ParseTests
         Assert.Equal("2^{3^2}", Expression.Parse("2^3^2").ToString());
         Assert.Equal("(a-b)-c", Expression.Parse("a-b-c").ToString());
         Assert.Equal("2*3!", Expression.Parse("2 * 3!").ToString());
+        Assert.Equal("5/2+π*∞", Expression.Parse("2.5+π*∞").ToString());
+        Assert.Equal("a±b", Expression.Parse("a±b").ToString());
 
         MItem call = Expression.Parse("f(a+b,c,2)");
         Assert.Equal(MItemType.Function, call.Type);
