@@ -1634,6 +1634,17 @@ public class Expression : Conversion
     /// <returns>MItem.</returns>
     public static MItem Round(MItem c1, MItem c2)
     {
+        // A decimal such as 2.567 arrives as the product 2567·(1/1000) of built-in numbers, and is
+        // rounded as the number it stands for.
+        if (c1.Type == MItemType.Operator && c1.Text == "*" && c2.IsNumber())
+        {
+            double value = c1.Negative ? -1.0 : 1.0;
+            int i = c1.Items.Length - 1;
+            for (; i >= 0 && c1.Items[i].Type == MItemType.Operand && c1.Items[i].Origin == MItemOrigin.BuiltIn; i--)
+                value = c1.Items[i].Inverse ? value / c1.Items[i].ToNumber() : value * c1.Items[i].ToNumber();
+            if (i == -1)
+                c1 = new MItem(new MItem[0], MathMethods.NumberToString(value), MItemType.Operand, MItemOrigin.BuiltIn);
+        }
         if (c1.IsNumber() && c2.IsNumber())
         {
             // The number of decimal places must be a whole number, otherwise error 68 is raised.

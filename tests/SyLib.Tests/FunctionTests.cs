@@ -23,7 +23,7 @@ public class FunctionTests
         Assert.Equal("x", Formula.Simplified("nthroot(x,3)^3"));
         Assert.Equal("3", Formula.Simplified("abs(-3)"));
         Assert.Equal("1", Formula.Simplified("mod(7,3)"));
-        Assert.Equal("7", Formula.Simplified("round(7,0)"));
+        Assert.Equal("257/100", Formula.Simplified("round(2.567,2)"));
         Assert.Equal("2", Formula.Simplified("trunc(2.7)"));
         Assert.Equal("mat(2,3,2,1)", Formula.Simplified("numden(2/3)"));
         Assert.Equal("b", Formula.Simplified("if(2<1,a,b)"));
