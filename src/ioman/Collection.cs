@@ -1,5 +1,3 @@
-using System;
-
 namespace ioman
 {
     /// <summary>
@@ -31,12 +29,10 @@ namespace ioman
         {
             get
             {
-                this.CheckIndex(index);
                 return this.items[index];
             }
             set
             {
-                this.CheckIndex(index);
                 this.items[index] = value;
             }
         }
@@ -55,7 +51,6 @@ namespace ioman
         }
         public void RemoveAt(int index)
         {
-            this.CheckIndex(index);
             for (int i = index; i < this.count - 1; i++)
             {
                 this.items[i] = this.items[i + 1];
@@ -73,13 +68,6 @@ namespace ioman
                 array[i] = this.items[i];
             }
             return array;
-        }
-        private void CheckIndex(int index)
-        {
-            if (index < 0 || index >= this.count)
-            {
-                throw new ArgumentOutOfRangeException("index");
-            }
         }
     }
 }
