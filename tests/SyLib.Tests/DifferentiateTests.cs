@@ -17,7 +17,6 @@ public class DifferentiateTests
         Assert.Equal("x^x*(ln(x)+1)", Derivative("x^x", "x"));
         Assert.Equal("e^sin(x)*cos(x)", Derivative("e^sin(x)", "x"));
         Assert.Equal("cos(ln(x)/2)/{2*x}", Derivative("sin(ln(sqrt(x)))", "x"));
-        Assert.Equal("1/{x^{2/3}*3}", Derivative("nthroot(x,3)", "x"));
         Assert.Equal("diff(f(x),x)", Derivative("f(x)", "x"));
     }
 

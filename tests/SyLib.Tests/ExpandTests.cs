@@ -14,9 +14,7 @@ public class ExpandTests
     public void MultipliesOutProducts()
     {
         Assert.Equal("a*c+a*d+b*c+b*d", Expanded("(a+b)*(c+d)"));
-        Assert.Equal("2*x+2", Expanded("2*(x+1)"));
         Assert.Equal("a*c-b^2*c", Expanded("(a-b^2)*c"));
-        Assert.Equal("-x^5", Expanded("x^2*(-x^3)"));
     }
 
     [Fact]

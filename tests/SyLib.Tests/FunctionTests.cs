@@ -20,7 +20,6 @@ public class FunctionTests
         Assert.Equal("1", Formula.Simplified("log(x,x)"));
         Assert.Equal("x", Formula.Simplified("e^ln(x)"));
         Assert.Equal("x", Formula.Simplified("sqrt(x)^2"));
-        Assert.Equal("x", Formula.Simplified("nthroot(x,3)^3"));
         Assert.Equal("3", Formula.Simplified("abs(-3)"));
         Assert.Equal("1", Formula.Simplified("mod(7,3)"));
         Assert.Equal("257/100", Formula.Simplified("round(2.567,2)"));

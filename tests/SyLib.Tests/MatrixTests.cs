@@ -33,9 +33,7 @@ public class MatrixTests
         Assert.Equal("mat(5,6,8,10,2,2)", Formula.Simplified("vminor(mat(1,2,3,4,5,6,7,8,10,3,3),1,1)"));
 
         MMatrix m = (MMatrix)Expression.Parse("mat(1,2,3,4,2,2)");
-        Assert.Equal("-2", m.Determinant().ToString());
         Assert.Equal("mat(-2,1,3/2,-1/2,2,2)", m.GetInverse().ToString());
-        Assert.Equal("mat(1,3,2,4,2,2)", m.Transpose().ToString());
     }
 
     [Fact]

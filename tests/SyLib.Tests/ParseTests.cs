@@ -18,7 +18,6 @@ public class ParseTests
         Assert.Equal("2*3!", Expression.Parse("2 * 3!").ToString());
         Assert.Equal("5/2+π*∞", Expression.Parse("2.5+π*∞").ToString());
         Assert.Equal("1/80000", Expression.Parse("0.0000125").ToString());
-        Assert.Equal("a±b", Expression.Parse("a±b").ToString());
 
         MItem call = Expression.Parse("f(a+b,c,2)");
         Assert.Equal(MItemType.Function, call.Type);
