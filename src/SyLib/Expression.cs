@@ -77,11 +77,22 @@ public class Expression : Conversion
             for (int i = items.Length - 1; i >= 0; i--)
                 items[i] = (MItem)result.Pop();
 
-            result.Push(SyLib.MItem.Create(items, item.Text, item.Type, item.Origin));
+            // A prefix minus that opens a product or quotient is the sign of the whole of it, as
+            // MItem's * keeps a sign: -1/2 is -(1/2), of the same value as (-1)/2.
+            if (items.Length == 2 && Priority(item.Text) == Priority("*") && items[0].Text == "-" && items[0].Items.Length == 1)
+            {
+                MItem minus = items[0];
+                items[0] = minus[0];
+                minus[0] = SyLib.MItem.Create(items, item.Text, item.Type, item.Origin);
+                result.Push(minus);
+            }
+            else
+                result.Push(SyLib.MItem.Create(items, item.Text, item.Type, item.Origin));
         }
         // The current priority is reset from whatever is now on top of the stack, or 0 when it is
-        // empty, so later operators compare against the right level.
-        prior = stack.Count > 0 ? Priority(item1.Text) : 0;
+        // empty, so later operators compare against the right level. A prefix - ± % (an operator
+        // with one operand) stands at the level of *.
+        prior = stack.Count > 0 ? Priority(item1.Type == MItemType.Operator && item1.Items.Length == 1 ? "*" : item1.Text) : 0;
     }
 
     /// <summary>

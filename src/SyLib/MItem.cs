@@ -598,7 +598,7 @@ namespace SyLib
                 }
                 if ((value.type == MItemType.Operand) ||
                     (value.type == MItemType.Function) ||
-                    (Conversion.Priority(value.Text) >= 8 && Conversion.Priority(value.Text) <= 10))
+                    (Conversion.Priority(value.Text) >= 8 && Conversion.Priority(value.Text) <= 10 && args != "^" && (args != "/" || value.Text != "/")))
                 {
                     return MItemBrackets.None;
                 }

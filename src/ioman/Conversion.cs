@@ -76,8 +76,9 @@ namespace ioman
 
         /// <summary>
         /// Reads the formula. Binary operators of equal priority group from the left, except ^
-        /// which groups from the right. - ± % may stand before an operand, with the priority of
-        /// their binary form (-a*b is -(a*b), -a+b is (-a)+b); ! stands after it.
+        /// which groups from the right. - ± % may stand before an operand, where they bind tighter
+        /// than * / † and looser than ^ (-a*b is (-a)*b, -x^2 is -(x^2), 2^-1*4 is (2^-1)*4); !
+        /// stands after it.
         /// </summary>
         /// <param name="value">The formula text.</param>
         /// <returns>The result stack, whose top is the tree of the whole formula.</returns>
@@ -181,8 +182,9 @@ namespace ioman
                             continue;
                         if (c != '-' && c != '±' && c != '%')
                             throw new SSException(Error.BadOperand);
+                        // It takes the priority of *, and so is unwound before a * / † that follows.
                         PushOperator(ref op, 1);
-                        prior = Priority(op);
+                        prior = Priority("*");
                     }
                     else
                     {

@@ -19,6 +19,17 @@ public class ParseTests
         Assert.Equal("5/2+π*∞", Expression.Parse("2.5+π*∞").ToString());
         Assert.Equal("1/80000", Expression.Parse("0.0000125").ToString());
 
+        // A prefix minus binds tighter than * / and looser than ^.
+        Assert.Equal("2", Formula.Simplified("2^-1*4"));
+        Assert.Equal("-2*x", Formula.Simplified("x/-2*4"));
+        Assert.Equal("e^{-x}*sin(x)", Expression.Parse("e^-x*sin(x)").ToString());
+
+        // A power or quotient under ^ or / keeps its brackets.
+        Assert.Equal("(x^2)^3", Expression.Parse("(x^2)^3").ToString());
+        Assert.Equal("(x/2)^2", Expression.Parse("(x/2)^2").ToString());
+        Assert.Equal("x/(y/z)", Expression.Parse("x/(y/z)").ToString());
+        Assert.Equal("-(x^3)^3", Formula.Simplified("(-x^3)^3"));
+
         MItem call = Expression.Parse("f(a+b,c,2)");
         Assert.Equal(MItemType.Function, call.Type);
         Assert.Equal(3, call.Items.Length);
