@@ -438,8 +438,12 @@ namespace SyLib
 							}
 						}
 						// The factored form is the product of the common factors and the reduced
-						// sum, simplified once more.
-						sum = Expression.Simplify(commonProduct * sum);
+						// sum, simplified once more. A common factor of 1 (1 and 1^x share the
+						// base 1) leaves the same sum, which would be simplified again without end.
+						if (commonProduct != 1)
+						{
+							sum = Expression.Simplify(commonProduct * sum);
+						}
 					}
 				}
 				else

@@ -19,6 +19,7 @@ public class SimplifyTests
         Assert.Equal("0", Formula.Simplified("2≥3"));
         Assert.Equal("a", Formula.Simplified("if(1<2,a,b)"));
         Assert.Equal("120", Formula.Simplified("5!"));
+        Assert.Equal("1^x+1", Formula.Simplified("1^x+1"));
     }
 
     [Fact]
