@@ -1586,11 +1586,13 @@ public class Expression : Conversion
         {
             if (item.Type == MItemType.Operator && item.Text == "*")
             {
-                double db = 1.0;
+                double num = 1.0;
+                double den = 1.0;
 
                 // The scan goes from the last factor backwards and stops at the first factor that
                 // is not a literal. i only reaches -1 when every factor is numeric. For 2·(1/4)·3,
-                // db is 1.5.
+                // num is 6 and den is 4. A factor whose Inverse differs from the product's own
+                // stands in the denominator.
                 int i = item.Items.Length - 1;
                 for (; i >= 0; i--)
                 {
@@ -1598,15 +1600,16 @@ public class Expression : Conversion
                         item.Items[i].Origin != MItemOrigin.BuiltIn)
                         break;
 
-                    if (item.Items[i].Inverse)
-                        db *= 1.0 / item.Items[i].ToNumber();
+                    if (item.Items[i].Inverse != item.Inverse)
+                        den *= item.Items[i].ToNumber();
                     else
-                        db *= item.Items[i].ToNumber();
+                        num *= item.Items[i].ToNumber();
                 }
 
                 if (i == -1)
                 {
-                    MItem value = new MItem(Math.Abs(db).ToString());
+                    // The quotient of the two whole numbers is reduced exactly.
+                    MItem value = new MItem(MathMethods.NumberToString(Math.Abs(num))) / new MItem(MathMethods.NumberToString(Math.Abs(den)));
                     return value;
                 }
             }
@@ -1750,10 +1753,13 @@ public class Expression : Conversion
             MItem T = 0;
             for (int i = 0; i < item.Items.Length; i++)
             {
-                if (item[i].Inverse)
-                    T -= Ln(item[i].GetItemWithOptions(false, true));
+                // The product's own sign goes onto its first factor, as the ^ branch moves it
+                // onto the base.
+                MItem factor = i == 0 && item.Negative ? -item[i] : item[i];
+                if (factor.Inverse)
+                    T -= Ln(factor.GetItemWithOptions(false, true));
                 else
-                    T += Ln(item[i]);
+                    T += Ln(factor);
             }
             return T;
         }
@@ -1787,10 +1793,13 @@ public class Expression : Conversion
             MItem T = 0;
             for (int i = 0; i < item.Items.Length; i++)
             {
-                if (item[i].Inverse)
-                    T -= Lg(item[i].GetItemWithOptions(false, true));
+                // The product's own sign goes onto its first factor, as the ^ branch moves it
+                // onto the base.
+                MItem factor = i == 0 && item.Negative ? -item[i] : item[i];
+                if (factor.Inverse)
+                    T -= Lg(factor.GetItemWithOptions(false, true));
                 else
-                    T += Lg(item[i]);
+                    T += Lg(factor);
             }
             return T;
         }

@@ -63,6 +63,10 @@ public class FunctionTests
         Assert.Equal("-ln(x*y)", Formula.Simplified("ln(1/(x*y))"));
         Assert.Equal("-1", Formula.Simplified("ln(1/e)"));
         Assert.Equal("-1", Formula.Simplified("lg(1/10)"));
+        Assert.Equal("ln(-2*x)", Formula.Simplified("ln(-2*x)"));
+        Assert.Equal("lg(-x*y)", Formula.Simplified("lg(-x*y)"));
+        Assert.Equal("2/3", Formula.Simplified("abs((3/2)^-1)"));
+        Assert.Equal("2/3", Formula.Simplified("abs(-2/3)"));
         Assert.Equal("2*i", Expression.SimplifyEx(Expression.A2t(Expression.Parse("f(2,π/2)"))).ToString());
     }
 }
