@@ -1434,7 +1434,8 @@ namespace SyLib
                 return (MItem)0;
             if (c2 == (MItem)1)
             {
-                return c1;
+                // A copy, as for division by 1: callers may change the flags of what they get.
+                return MItem.Create(c1);
             }
 
             // A negative exponent is turned into a reciprocal, so the later steps only see

@@ -18,6 +18,7 @@ public class DifferentiateTests
         Assert.Equal("e^sin(x)*cos(x)", Derivative("e^sin(x)", "x"));
         Assert.Equal("cos(ln(x)/2)/{2*x}", Derivative("sin(ln(sqrt(x)))", "x"));
         Assert.Equal("diff(f(x),x)", Derivative("f(x)", "x"));
+        Assert.Equal("-1/{x^2}", Derivative("(-1/sqrt(x))^2", "x"));
     }
 
     [Fact]
