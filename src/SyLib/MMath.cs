@@ -604,7 +604,7 @@ namespace SyLib
 			{
 				for (int o = 0; o < denominator.Items.Length; o++)
 				{
-					denominator[o].Inverse = true;
+					denominator[o].Inverse = !denominator[o].Inverse;
 					numerator.Items = MItem.ItemsAddRange(numerator.Items, new MItem[] { denominator[o] });
 				}
 				numerator.Inverse = item.Inverse;
@@ -617,7 +617,7 @@ namespace SyLib
 			}
 			else
 			{
-				denominator[0].Inverse = true;
+				denominator[0].Inverse = !denominator[0].Inverse;
 				result = denominator[0];
 			}
 			// The inversion and sign of the original product are carried over to the result.

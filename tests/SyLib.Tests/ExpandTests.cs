@@ -15,6 +15,7 @@ public class ExpandTests
     {
         Assert.Equal("a*c+a*d+b*c+b*d", Expanded("(a+b)*(c+d)"));
         Assert.Equal("a*c-b^2*c", Expanded("(a-b^2)*c"));
+        Assert.Equal("2*x", Expanded("2/x^(-1)"));
     }
 
     [Fact]
