@@ -1661,10 +1661,11 @@ public class Expression : Conversion
         }
         if (c1.IsNumber() && c2.IsNumber())
         {
-            // The number of decimal places must be a whole number, otherwise error 68 is raised.
-            // Math.Round here uses its default midpoint rounding to even, so 2.5 rounds to 2.
+            // The number of decimal places must be a whole number from 0 to 15, the range Math.Round
+            // takes, otherwise error 68 is raised. Math.Round here uses its default midpoint
+            // rounding to even, so 2.5 rounds to 2.
             double db = c2.ToNumber();
-            if ((int)db != db)
+            if ((int)db != db || db < 0 || db > 15)
                 throw new SSException((Error)68);
 
             return new MItem(Math.Round(c1.ToNumber(), (int)c2.ToNumber()).ToString());
@@ -1685,8 +1686,8 @@ public class Expression : Conversion
     {
         if (item.IsNumber())
         {
-            // Math.Floor rounds toward minus infinity, so a value of -2.5 becomes -3.
-            double db = Math.Floor(item.ToNumber());
+            // Math.Truncate rounds toward zero, so a value of -2.5 becomes -2.
+            double db = Math.Truncate(item.ToNumber());
             return new MItem(db.ToString());
         }
         else if (item.Inverse && item.Origin == MItemOrigin.BuiltIn && item.Type == MItemType.Operand)
@@ -2260,7 +2261,7 @@ public class Expression : Conversion
 
                 return V;
             }
-            catch
+            catch (Exception e) when (!(e is SSException))
             {
             }
         }
@@ -2302,7 +2303,7 @@ public class Expression : Conversion
 
                 return V;
             }
-            catch
+            catch (Exception e) when (!(e is SSException))
             {
             }
         }
@@ -2591,7 +2592,8 @@ public class Expression : Conversion
             {
                 for (i = 0; i < M1.Rows; i++)
                 {
-                    M2[i, j] = M1[i, j];
+                    // The sign of a negated source matrix goes onto each copied entry, as in Stack.
+                    M2[i, j] = M1.Negative ? -M1[i, j] : M1[i, j];
                 }
             }
 
@@ -2601,7 +2603,7 @@ public class Expression : Conversion
                 {
                     for (k = 0; k < MX[indexMatrix].Rows; k++)
                     {
-                        M2[k, j] = MX[indexMatrix][k, i];
+                        M2[k, j] = MX[indexMatrix].Negative ? -MX[indexMatrix][k, i] : MX[indexMatrix][k, i];
                     }
                     // j is the output column. It carries on from where the first matrix ended.
                     j++;

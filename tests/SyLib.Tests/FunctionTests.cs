@@ -59,6 +59,7 @@ public class FunctionTests
         Assert.Equal("abs(1/{-3+x})", Formula.Simplified("abs(1/(x-3))"));
         Assert.Equal("trunc(1/{-3+x})", Formula.Simplified("trunc(1/(x-3))"));
         Assert.Equal("0", Formula.Simplified("x*trunc(1/4)"));
+        Assert.Equal("-2", Expression.Trunc(new MItem(new MItem[0], MathMethods.NumberToString(2.5), MItemType.Operand, MItemOrigin.BuiltIn, true)).ToString());
         Assert.Equal("-2*ln(x)", Formula.Simplified("ln(x^-2)"));
         Assert.Equal("-ln(x*y)", Formula.Simplified("ln(1/(x*y))"));
         Assert.Equal("-1", Formula.Simplified("ln(1/e)"));
