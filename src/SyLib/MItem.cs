@@ -1631,7 +1631,8 @@ namespace SyLib
                                     }
                                     else
                                     {
-                                        tmpNumb = tmpItem ^ tmpNumb[1][0];
+                                        // The one factor left takes the product's sign.
+                                        tmpNumb = tmpItem ^ (tmpNumb[1].Negative ? -tmpNumb[1][0] : tmpNumb[1][0]);
                                     }
                                     break;
                                 }

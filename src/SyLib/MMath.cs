@@ -12,9 +12,9 @@ namespace SyLib
 		public static MItem Factor(MItem c1, MItem c2)
 		{
 			MItem result;
-			// Factoring applies only when both terms are powers with the same numeric exponent of
-			// at least 2. Anything else is returned as an unchanged sum.
-			if (c1.Text == "^" && c2.Text == "^" && c1[1] == c2[1] && c1[1].IsNumber() && c1[1].GetItemWithOptions(true, false).ToNumber() >= 2)
+			// Factoring applies only when both terms are powers with the same whole numeric
+			// exponent of at least 2. Anything else is returned as an unchanged sum.
+			if (c1.Text == "^" && c2.Text == "^" && c1[1] == c2[1] && c1[1].IsNumber() && c1[1].ToNumber() >= 2 && c1[1].ToNumber() % 1 == 0)
 			{
 				// Two negative terms factor as the negated sum of their magnitudes.
 				if (c1.Negative && c2.Negative)
@@ -419,7 +419,7 @@ namespace SyLib
 									}
 									if (sum[r].Items.Length == 0)
 									{
-										sum[r] = 1;
+										sum[r] = (!sum[r].Negative ? 1 : -1);
 									}
 									else
 									{
@@ -607,7 +607,6 @@ namespace SyLib
 					denominator[o].Inverse = !denominator[o].Inverse;
 					numerator.Items = MItem.ItemsAddRange(numerator.Items, new MItem[] { denominator[o] });
 				}
-				numerator.Inverse = item.Inverse;
 				result = numerator;
 			}
 			else if (denominator.Items.Length != 1)
