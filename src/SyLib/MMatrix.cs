@@ -85,9 +85,9 @@ namespace SyLib
 				for (int i = 1; i < this.Rows; ++i)
 					result = result + this[i, i];
 				// The matrix's own negative flag is applied to the summed diagonal, not to each
-				// element.
+				// element, on a new item so that the matrix's own element is left as it is.
 				if (this.Negative)
-					result.Negative = !result.Negative;
+					result = -result;
 				return result;
 			}
 			else
@@ -836,7 +836,7 @@ namespace SyLib
 		}
 		public static MItem operator ^(MMatrix c1, MItem c2)
 		{
-			if (!c2.IsNumber())
+			if (!c2.IsNumber() || c2.ToNumber() % 1 != 0)
 				throw new SSException(ioman.Error.BadOperand);
 			double dc2 = c2.ToNumber();
 			MMatrix realc1; int i, j;
@@ -849,8 +849,10 @@ namespace SyLib
 						if (i == j) realc1[i + j * c1.Cols] = (MItem)1; else realc1[i + j * c1.Cols] = (MItem)0;
 				return realc1;
 			}
-			else if (dc2 < 0)
-				realc1 = c1.GetInverse();
+			// A matrix marked as inverse starts from its inverse, and a negative power of it from
+			// the matrix itself; the flags are left to the odd-power rule below.
+			else if ((dc2 < 0) != c1.Inverse)
+				realc1 = new MMatrix(c1.GetInverse().items, false, false);
 			else
 				realc1 = new MMatrix(c1.items, false, false);
 			MItem result = new MMatrix(realc1.items, false, false);

@@ -57,5 +57,11 @@ public class MatrixTests
         Assert.Equal("-32", Formula.Simplified("(-mat(1,2,3,3,1))*mat(4,5,6,3,1)"));
         Assert.Equal("mat(-1,0,1,2,2,2)", Formula.Simplified("(-2)+mat(1,2,3,4,2,2)"));
         Assert.Equal("minor(mat(1,2,3,4,2,2))", Formula.Simplified("minor(mat(1,2,3,4,2,2))"));
+        Assert.Equal("mat(-1,3,-2,4,2,2)", Formula.Simplified("augment(-mat(1,2,2,1),mat(3,4,2,1))"));
+        Assert.Equal("mat(11/2,-5/2,-15/4,7/4,2,2)", Formula.Simplified("(-mat(1,2,3,4,2,2))^-2"));
+
+        MMatrix inverse = (MMatrix)Expression.Parse("mat(1,2,3,4,2,2)");
+        inverse.Inverse = true;
+        Assert.Equal("mat(11/2,-5/2,-15/4,7/4,2,2)", (inverse ^ 2).ToString());
     }
 }

@@ -66,5 +66,13 @@ public class SimplifyTests
         Assert.Equal("-2*a", q.ToString());
 
         Assert.Equal("-(a+b)*(a*(a-b)+b^2)", Formula.Simplified("-a^3-b^3"));
+
+        // Only a whole exponent of at least 2 is factored.
+        foreach (MItem power in new[] { new MItem(new MItem[0], MathMethods.NumberToString(3.5), MItemType.Operand, MItemOrigin.BuiltIn), new MItem("-5") })
+        {
+            MItem sum = MItem.Create(new[] { a, power }, "^", MItemType.Operator, MItemOrigin.BuiltIn) +
+                        MItem.Create(new[] { b, power }, "^", MItemType.Operator, MItemOrigin.BuiltIn);
+            Assert.Equal("+", sum.Text);
+        }
     }
 }
