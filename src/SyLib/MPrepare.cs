@@ -69,13 +69,17 @@ namespace SyLib
                     else
                         throw new Exception(ioman.Error.TypeConversionError);
                 }
-                if (ci.Text == "+")
+                if (ci.Text == "+" && !ci.Inverse)
                 {
                     // Spliced operands land at index i and i is not advanced, so they are examined
-                    // again and a "+" inside them is flattened too.
+                    // again and a "+" inside them is flattened too. The sign of the sum goes onto
+                    // each term; an inverted sum, 1/(a+b), is kept whole.
                     item.Items.RemoveAt(i);
                     for (int j = 0; j < ci.Items.Count; j++)
+                    {
                         item.Items.InsertInto(i + j, ci[j]);
+                        if (ci.Negative) item[i + j].Negative = !item[i + j].Negative;
+                    }
                 }
                 else
                     i++;
@@ -107,10 +111,11 @@ namespace SyLib
                     for (int j = 0; j < ci.Items.Count; j++)
                     {
                         item.Items.InsertInto(i + j, ci[j]);
-                        // A child's own Inverse and Negative flags are pushed onto each spliced
-                        // operand, because the child node itself disappears from the tree.
+                        // A child's own Inverse flag is pushed onto each spliced operand, and its
+                        // Negative flag onto the first only, because the child node itself
+                        // disappears from the tree and one sign negates the whole product.
                         if (ci.Inverse) item[i + j].Inverse = !item[i + j].Inverse;
-                        item[i + j].Negative = item[i + j].Negative != ci.Negative;
+                        item[i + j].Negative = item[i + j].Negative != (ci.Negative && j == 0);
                     }
                 }
                 else
