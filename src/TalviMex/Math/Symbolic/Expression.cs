@@ -366,8 +366,9 @@ namespace TalviMex.Math.Symbolic {
 				else if (angle - GetOne == Constants.Zero)
 					result = (MItem)0;
 				// arccos(-y) = π - arccos(y), with π being the straight angle in the current unit.
-				// For example, y = -1/2 gives 180 - 60 = 120 in degrees.
-				if (result.Text != Function.Arccos && item.Negative) {
+				// For example, y = -1/2 gives 180 - 60 = 120 in degrees. A miss is ArcCos(item),
+				// which already holds it.
+				if (item.Negative && result != ArcCos(item)) {
 					result = GetCorner180() - result;
 				}
 			}
@@ -491,10 +492,10 @@ namespace TalviMex.Math.Symbolic {
 					result = GetCorner180() / (MItem)3;
 				else if (angle == Constants.Zero)
 					result = GetCorner180() / (MItem)2;
-				if (result.Text != Function.Arcctg) {
-					if (item.Negative) {
-						result = GetCorner180() - result;
-					}
+				// A miss is ArcCtg(item), which already holds the straight angle for a negative
+				// argument.
+				if (item.Negative && result != ArcCtg(item)) {
+					result = GetCorner180() - result;
 				}
 			}
 			return result;
@@ -604,7 +605,7 @@ namespace TalviMex.Math.Symbolic {
 		}
 
 		static MItem Diff_Nthroot(MItem Item, MItem Variable) {
-			return Differentiate(Item[0], Variable) / (Item[1] * Nthroot(Item[0], Item[1] - (MItem)1));
+			return Differentiate(Item[0], Variable) / (Item[1] * Nthroot(Item[0] ^ (Item[1] - (MItem)1), Item[1]));
 		}
 
 		static MItem Diff_Tan(MItem Item, MItem Variable) {
@@ -924,12 +925,13 @@ namespace TalviMex.Math.Symbolic {
 		}
 
 		static public MItem Trunc(MItem item) {
-			// Floor rounds towards minus infinity, so -2.5 gives -3.
+			// Truncate rounds towards zero, so -2.5 gives -2.
 			if (item.IsNumber())
-				return new MItem(System.Math.Floor(item.ToNumber()).ToString());
+				return new MItem(System.Math.Truncate(item.ToNumber()).ToString());
 
+			// A constant reciprocal 1/n truncates to the plain number floor(1/n).
 			if (item.Inverse && item.Origin == TermOrigin.Constant)
-				return new MItem(new MItem[0], MathMethods.LongNumberSystem(System.Math.Floor(1 / Convert.ToDouble(item.Text))), TermType.Value, TermOrigin.Constant, item.Negative, item.Inverse);
+				return new MItem(new MItem[0], MathMethods.LongNumberSystem(System.Math.Floor(1 / Convert.ToDouble(item.Text))), TermType.Value, TermOrigin.Constant, item.Negative, false);
 
 			if (item.Type == TermType.Operator && item.Text == "*") {
 				double result = 1;
@@ -1122,7 +1124,7 @@ namespace TalviMex.Math.Symbolic {
 
 		static public MItem ArcCos(MItem item) {
             if (item.Negative)
-                return (GetCorner180() / (MItem)2) - MItem.Create(new MItem[] { item.GetItemWithOptions(true, false) }, Function.Arcsin, TermType.Function, TermOrigin.Default);
+                return (GetCorner180() / (MItem)2) + MItem.Create(new MItem[] { item.GetItemWithOptions(true, false) }, Function.Arcsin, TermType.Function, TermOrigin.Default);
 			return MItem.Create(new MItem[] { item }, Function.Arccos, TermType.Function, TermOrigin.Default);
 		}
 
@@ -1412,12 +1414,12 @@ namespace TalviMex.Math.Symbolic {
 				int j2 = 0;
 				for (int j1 = 0; j1 < matrix.Cols; j1++, j2++)
 					for (int i = 0; i < matrix.Rows; i++)
-						result[i, j2] = matrix[i, j1];
+						result[i, j2] = matrix.Negative ? -matrix[i, j1] : matrix[i, j1];
 
 				for (int k = 0; k < matrix2.Length; k++)
 					for (int j1 = 0; j1 < matrix2[k].Cols; j1++, j2++)
 						for (int i = 0; i < matrix2[k].Rows; i++)
-							result[i, j2] = matrix2[k][i, j1];
+							result[i, j2] = matrix2[k].Negative ? -matrix2[k][i, j1] : matrix2[k][i, j1];
 
 				return result;
 			}
@@ -1792,9 +1794,9 @@ namespace TalviMex.Math.Symbolic {
             }
             // The operator's own inverse and sign are applied after its operands are simplified.
             // Inverse is toggled rather than copied, so an inverted operand of an inverted node
-            // cancels out.
-            result.Inverse = item.Inverse ? !result.Inverse : result.Inverse;
-            if (item.Negative)
+            // cancels out; a node that is kept as it is has them already.
+            result.Inverse = item.Inverse && (object)result != (object)item ? !result.Inverse : result.Inverse;
+            if (item.Negative && (object)result != (object)item)
                 result = -result;
 
             return result;
@@ -1974,35 +1976,35 @@ namespace TalviMex.Math.Symbolic {
 					result = MItem.Create(new MItem[1] { item[0] }, item.Text, TermType.Function, TermOrigin.Default);
 			}
             
-			else if (item.Text == Function.Vminor && item.Items.Length == 1) { // Vminor(A,n,m)
+			else if (item.Text == Function.Vminor && item.Items.Length == 3) { // Vminor(A,n,m)
 				item[0] = Simplify(item[0], store);
 				if (item[0] is MMatrix)
 					result = ((MMatrix)item[0]).VMinor((int)Simplify(item[1], store).ToNumber(), (int)Simplify(item[2], store).ToNumber());
                 else {
                     result = MItem.Create(new MItem[1] { item[0] }, item.Text, TermType.Function, TermOrigin.Default);
-                    result.Items = MItem.ItemsAddRange(result.Items, Simplify(item[1], store).Items);
-                    result.Items = MItem.ItemsAddRange(result.Items, Simplify(item[2], store).Items);
+                    result.Items = MItem.ItemsAddRange(result.Items, new MItem[] { Simplify(item[1], store) });
+                    result.Items = MItem.ItemsAddRange(result.Items, new MItem[] { Simplify(item[2], store) });
                 }
 			}
             
-			else if (item.Text == Function.Minor && item.Items.Length == 1) { // Minor(A,n,m)
+			else if (item.Text == Function.Minor && item.Items.Length == 3) { // Minor(A,n,m)
 				item[0] = Simplify(item[0], store);
 				if (item[0] is MMatrix)
 					result = ((MMatrix)item[0]).Minor((int)Simplify(item[1], store).ToNumber(), (int)Simplify(item[2], store).ToNumber());
 				else {
                     result = MItem.Create(new MItem[1] { item[0] }, item.Text, TermType.Function, TermOrigin.Default);
-                    result.Items = MItem.ItemsAddRange(result.Items, Simplify(item[1], store).Items);
-                    result.Items = MItem.ItemsAddRange(result.Items, Simplify(item[2], store).Items);
+                    result.Items = MItem.ItemsAddRange(result.Items, new MItem[] { Simplify(item[1], store) });
+                    result.Items = MItem.ItemsAddRange(result.Items, new MItem[] { Simplify(item[2], store) });
                 }
 			}
-			else if (item.Text == Function.Alg && item.Items.Length == 1) { // Alg(A,n,m)
+			else if (item.Text == Function.Alg && item.Items.Length == 3) { // Alg(A,n,m)
 				item[0] = Simplify(item[0], store);
 				if (item[0] is MMatrix)
 					result = ((MMatrix)item[0]).Alg((int)Simplify(item[1], store).ToNumber(), (int)Simplify(item[2], store).ToNumber());
 				else {
                     result = MItem.Create(new MItem[1] { item[0] }, item.Text, TermType.Function, TermOrigin.Default);
-                    result.Items = MItem.ItemsAddRange(result.Items, Simplify(item[1], store).Items);
-                    result.Items = MItem.ItemsAddRange(result.Items, Simplify(item[2], store).Items);
+                    result.Items = MItem.ItemsAddRange(result.Items, new MItem[] { Simplify(item[1], store) });
+                    result.Items = MItem.ItemsAddRange(result.Items, new MItem[] { Simplify(item[2], store) });
                 }
 			}
 			else if (item.Text == Function.Mat && item.Items.Length >= 3) {

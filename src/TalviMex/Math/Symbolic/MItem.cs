@@ -182,7 +182,7 @@ namespace TalviMex.Math.Symbolic
                 return c1 + (MMatrix)c2;
 
             // Infinity rules: ∞ + ∞ stays ∞ and ∞ − ∞ is undefined. An inverse infinity (1/∞) acts
-            // as zero and absorbs the other term, which is returned as zero.
+            // as zero, so the other term is the sum.
             if (c1.Text == "∞" && c2.Text == "∞" && c1.Type == c2.Type && c1.Type == Manager.TermType.Operand)
             {
                 if (!c1.Inverse && !c2.Inverse)
@@ -199,14 +199,14 @@ namespace TalviMex.Math.Symbolic
                     if (!c1.Inverse)
                         return new MItem(new MItem[] { }, "∞", Manager.TermType.Operand, Manager.TermOrigin.Implicit, c1.Negative, false);
                     else
-                        return Constants.Zero;
+                        return new MItem(c2);
                 }
                 if (c2.Text == "∞" && c2.Type == Manager.TermType.Operand)
                 {
                     if (!c2.Inverse)
                         return new MItem(new MItem[] { }, "∞", Manager.TermType.Operand, Manager.TermOrigin.Implicit, c2.Negative, false);
                     else
-                        return Constants.Zero;
+                        return new MItem(c1);
                 }
             }
 
@@ -637,16 +637,16 @@ namespace TalviMex.Math.Symbolic
             else if (c1.text == "*")
             {
                 // (x·y)^n becomes x^n · y^n. A negative product carries its sign on its first
-                // factor, so the sign gets raised to the power too. That flip writes into c1's own
-                // child, which the caller can still see.
+                // factor, so the sign gets raised to the power too. The flip is made on the copy,
+                // so the caller's c1 is left as it is.
                 MItem Item = new MItem(c1);
                 if (c1.Negative)
                 {
                     Item.Negative = false;
-                    c1[0].Negative = !c1[0].Negative;
+                    Item[0].Negative = !Item[0].Negative;
                 }
                 for (int i = 0; i < c1.Items.Length; i++)
-                    Item[i] = c1[i] ^ c2;
+                    Item[i] = Item[i] ^ c2;
                 return Item;
             }
 
@@ -799,7 +799,7 @@ namespace TalviMex.Math.Symbolic
         {
             if (text != value.Text)
                 return false;
-            if (Text != "+" && Text != "*" && Text != value.Text)
+            if (Text != "+" && Text != "*")
                 return this == value;
             if (negative != value.Negative
                 || inverse != value.Inverse

@@ -12,13 +12,17 @@ namespace TalviMex.Math.Symbolic
         /// </summary>
         public static MItem Factor(MItem c1, MItem c2)
         {
-            // Applies only to two powers with the same numeric exponent of at least 2; anything
-            // else is returned as the plain sum c1 + c2.
+            // Applies only to two powers with the same whole numeric exponent of at least 2;
+            // anything else is returned as the plain sum c1 + c2.
             if (c1.Text == "^" && c2.Text == "^" && c1[1] == c2[1]
-                && c1[1].IsNumber() && c1[1].GetItemWithOptions(true, false).ToNumber() >= 2)
+                && c1[1].IsNumber() && c1[1].ToNumber() >= 2 && c1[1].ToNumber() % 1 == 0)
             {
                 MItem x, y;
                 bool sGN;
+
+                // Two negative terms factor as the negated sum of their magnitudes.
+                if (c1.Negative && c2.Negative)
+                    return -Factor(-c1, -c2);
 
                 // Orders x and y so that the positive term comes first; sGN is true when exactly
                 // one term is negative, that is, the pair is a difference x^n - y^n.
@@ -390,12 +394,12 @@ namespace TalviMex.Math.Symbolic
                                             }
                                         }
                                     }
-                                    // A product with no factors left becomes 1, and a product with
-                                    // one factor unwraps to that factor while keeping the
-                                    // product's sign.
+                                    // A product with no factors left becomes 1 or -1, and a
+                                    // product with one factor unwraps to that factor, both keeping
+                                    // the product's sign.
                                     if (retIH[i].Items.Length == 0)
                                     {
-                                        retIH[i] = Constants.One;
+                                        retIH[i] = (MItem)((retIH[i].Negative) ? -1 : 1);
                                     }
                                     else if (retIH[i].Items.Length == 1)
                                     {
@@ -583,7 +587,6 @@ namespace TalviMex.Math.Symbolic
                     second[i].Inverse = true;
                     first.Items = MItem.ItemsAddRange(first.Items, second[i]);
                 }
-                first.Inverse = item.Inverse;
                 res = first;
             }
             // The sign and inversion of the whole input product are applied again to the result.

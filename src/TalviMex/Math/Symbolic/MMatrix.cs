@@ -50,7 +50,7 @@ namespace TalviMex.Math.Symbolic
 		}
 		public static MItem operator +(MMatrix c1, MMatrix c2)
 		{
-			if (c1.Items.Length != c2.Items.Length)
+			if (c1.Rows != c2.Rows || c1.Cols != c2.Cols)
 			{
 				throw new EvaluationException(Error.MATRIX_SIZE);
 			}
@@ -94,7 +94,7 @@ namespace TalviMex.Math.Symbolic
 			{
 				for (int i = c2.Items.Length - 3; i >= 0; i--)
 				{
-					result[i] = c1 + c2[i];
+					result[i] = c1.GetItemWithOptions(true, false) + c2[i];
 				}
 			}
 			else
@@ -112,7 +112,7 @@ namespace TalviMex.Math.Symbolic
 					{
 						for (int i = c2.Items.Length - 3; i >= 0; i--)
 						{
-							result[i] = c2[i] - c1;
+							result[i] = c2[i] - c1.GetItemWithOptions(true, false);
 						}
 					}
 				}
@@ -178,6 +178,10 @@ namespace TalviMex.Math.Symbolic
 				for (int i = 0; i < c11.Rows; i++)
 				{
 					sum += left[i, 0] * right[i, 0];
+				}
+				if (left.Negative != right.Negative)
+				{
+					sum = -sum;
 				}
 				return sum;
 			}
@@ -248,7 +252,7 @@ namespace TalviMex.Math.Symbolic
 		}
 		public static MItem operator ^(MMatrix c1, MItem c2)
 		{
-			if (!c2.IsNumber())
+			if (!c2.IsNumber() || c2.ToNumber() % 1 != 0)
 			{
 				throw new EvaluationException(Error.MATRIX_POW);
 			}
@@ -273,10 +277,11 @@ namespace TalviMex.Math.Symbolic
 				return identity;
 			}
 			MMatrix baseMatrix;
-			// Negative powers multiply the inverse |power| times.
-			if (power < 0.0)
+			// Negative powers multiply the inverse |power| times; a matrix marked as inverse
+			// swaps the two. The inverse's own flags are left to the odd-power rule below.
+			if ((power < 0.0) != c1.Inverse)
 			{
-				baseMatrix = c1.GetInverse();
+				baseMatrix = new MMatrix(c1.GetInverse().items, false, false);
 			}
 			else
 			{
@@ -352,9 +357,10 @@ namespace TalviMex.Math.Symbolic
 			{
 				sum += this[i, i];
 			}
+			// On a new item, so that the matrix's own element is left as it is.
 			if (this.Negative)
 			{
-				sum.Negative = !sum.Negative;
+				sum = -sum;
 			}
 			return sum;
 		}
@@ -362,7 +368,7 @@ namespace TalviMex.Math.Symbolic
 		{
 			if (this.Rows > this.Cols)
 			{
-				this.Transpose().Make(TalviMex.Manager.Function.Rank, 0, 0);
+				return this.Transpose().Rank();
 			}
 			else
 			{

@@ -146,7 +146,9 @@ namespace TalviMex.Math.Symbolic
                             for (int k = t1List.Count - 1; k >= 0; k--)
                             {
                                 tCount--;
-                                listTmp[tCount] = new MItem(new MItem[2] { tList[z], t1List[k] }, "*", TermType.FunctionDefined, TermOrigin.User);
+                                // Built with the constructor that copies its items deeply, so the
+                                // flips below never reach a factor that another product shares.
+                                listTmp[tCount] = new MItem(new MItem[2] { tList[z], t1List[k] }, "*", TermType.FunctionDefined, TermOrigin.User, false, false);
                                 listTmp[tCount] = DeNesting_SingleNode(listTmp[tCount]);
                                 listTmp[tCount] = MMath.NumberSimplifier(listTmp[tCount]);
                                 listTmp[tCount] = MMath.PowerSimp(listTmp[tCount]);
