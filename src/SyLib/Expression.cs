@@ -973,7 +973,7 @@ public class Expression : Conversion
             else if ((item2 - GetCorner180() / 2) == 0)
             {
                 // Tan is undefined at 90°, so error 11 is raised instead of a value.
-                throw new SSException((Error)11);
+                throw new SSException(Error.ErrorNum11_Divergence);
             }
             else if ((item2 - (2 * GetCorner180()) / 3) == 0)
             {
@@ -1042,7 +1042,7 @@ public class Expression : Conversion
 
             if ((item2) == 0)
             {
-                throw new SSException((Error)11);
+                throw new SSException(Error.ErrorNum11_Divergence);
             }
             else if ((item2 - GetCorner180() / 6) == 0)
             {
@@ -1074,7 +1074,7 @@ public class Expression : Conversion
             }
             else if ((item2 - GetCorner180()) == 0)
             {
-                throw new SSException((Error)11);
+                throw new SSException(Error.ErrorNum11_Divergence);
             }
         }
 

@@ -687,7 +687,7 @@ namespace SyLib
                                     }
                                     else
                                     {
-                                        tmpOper = (MItemBrackets)(Num.Count > 1 ? 2 : (Denom.Count > 0 ? 1 : 0));
+                                        tmpOper = Num.Count > 1 ? MItemBrackets.Visible : (Denom.Count > 0 ? MItemBrackets.Invisible : MItemBrackets.None);
                                     }
                                 }
                                 else
@@ -738,7 +738,7 @@ namespace SyLib
                                     }
                                     else
                                     {
-                                        tmpOper = (MItemBrackets)(Denom.Count > 1 ? 2 : 1);
+                                        tmpOper = Denom.Count > 1 ? MItemBrackets.Visible : MItemBrackets.Invisible;
                                     }
                                 }
                                 else

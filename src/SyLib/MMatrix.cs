@@ -538,7 +538,7 @@ namespace SyLib
 			MItem s = (MItem)0;
 			int k1 = 0;
 			int k2 = 0;
-			jb = 8;
+			jb = lunb;
 
 			// Small matrices, up to the block size of 8 in either dimension, go straight to the
 			// unblocked factorisation.

@@ -924,7 +924,7 @@ namespace TalviMex.Math.Symbolic
 			MItem factor = 0.0;
 			int col = 0;
 			int offset = 0;
-			blockSize = 8;
+			blockSize = lunb;
 			// Matrices whose smaller side fits in one block of 8 are factored unblocked.
 			if (n <= 1 | System.Math.Min(m, n) <= blockSize | blockSize == 1)
 			{
