@@ -104,7 +104,7 @@ public class Expression : Conversion
     {
         // After conversion the result stack holds one tree for the whole formula, and its top is
         // the root.
-        return ((Conversion)new Expression()).ToPostfix(ref value).Pop() as MItem;
+        return new Expression().ToPostfix(ref value).Pop() as MItem;
     }
 
     /// <summary>

@@ -1031,7 +1031,7 @@ namespace SyLib
                     return (RNum + RNum2) / RDenom;
                 }
             }
-            MItem Result = new MItem();
+            MItem Result;
             if (c1.Text == "+" && c2.Text == "+")
             {
                 if (c1.Negative == c2.Negative)
@@ -1353,7 +1353,6 @@ namespace SyLib
         /// <returns></returns>
         public static MItem operator /(MItem c1, MItem c2)
         {
-            MItem Finv = null;
             // Dividing by 1, or by 1/1, returns a copy of c1. This test compares the sign too, so
             // -1 takes the general path.
             if (c2.GetItemWithOptions(false, true) == (MItem)1)
@@ -1373,8 +1372,7 @@ namespace SyLib
             #endregion
             // Division is multiplication by the flipped reciprocal, so a quotient ends up as a "*"
             // node with an inverted factor.
-            Finv = MItem.Create(c2.Items, c2.Text, c2.Type, c2.Origin, c2.Negative, !c2.Inverse);
-            return c1 * Finv;
+            return c1 * MItem.Create(c2.Items, c2.Text, c2.Type, c2.Origin, c2.Negative, !c2.Inverse);
         }
         /// <summary>
         /// Возведение

@@ -59,7 +59,7 @@ namespace SyLib
         public void AddRange(MItemList Items)
         {
             // 追加する項目の配列がなければすぐに返す
-            if ((object)Items == null || Items.Count == 0) return;
+            if (Items == null || Items.Count == 0) return;
             // 配列がなければ生成して代入する
             if (items == null)
             {
@@ -68,7 +68,7 @@ namespace SyLib
                 items = new MItem[Items.Count];
                 for (int i = 0; i < Items.Count; i++)
                 {
-                    items[i] = (MItem)Items[i];
+                    items[i] = Items[i];
                 }
                 count = Items.Count;
             }
@@ -88,7 +88,7 @@ namespace SyLib
                     }
                     for (int i = 0; i < Items.Count; i++)
                     {
-                        newItems[c++] = (MItem)Items[i];
+                        newItems[c++] = Items[i];
                     }
                     // 代入して容量を上げる
                     this.items = newItems;
@@ -102,7 +102,7 @@ namespace SyLib
                     {
                         // Fits in place: count + Items.Count is at most items.Length, e.g. count
                         // 3, adding 2 into length 5 fills slots 3 and 4.
-                        this.items[m++] = (MItem)Items[n++];
+                        this.items[m++] = Items[n++];
                     }
                 }
                 // 要素数を更新する

@@ -508,7 +508,7 @@ namespace SyLib
 		{
 			if (Rows != Cols)
 				throw new SSException(ioman.Error.ImpossibleMatrixForTrace);
-			MMatrix a = new MMatrix(this as MItem);
+			MMatrix a = new MMatrix(this);
 			int n = this.Rows;
 			int[] pivots = new int[0];
 			this.rmatrixlu(ref a, n, n, ref pivots);
@@ -532,8 +532,6 @@ namespace SyLib
 			int i = 0;
 			int j = 0;
 			int jb = 0;
-			int ip = 0;
-			int js = 0;
 			int jp = 0;
 			MItem s = (MItem)0;
 			int k1 = 0;
