@@ -172,7 +172,7 @@ namespace SyLib
         /// A non-inverted sum yields its terms, with the sum's negation pushed onto each; any other
         /// item yields a one-element list.
         /// </summary>
-        private static void CreateRightList(MItem item, out MItemList list)
+        private static void CreateTermList(MItem item, out MItemList list)
         {
             if (item.Type == MItemType.Operator && item.Text == "+" && !item.Inverse)
             {
@@ -193,11 +193,11 @@ namespace SyLib
         {
             if (value.Text == "*")
             {
-                MItemList left; CreateRightList(value[0], out left);
+                MItemList left; CreateTermList(value[0], out left);
 
                 for (int a = 1; a < value.Items.Length; a++)
                 {
-                    MItemList right; CreateRightList(value[a], out right);
+                    MItemList right; CreateTermList(value[a], out right);
 
                     int x, y;
                     // The result is filled from the end so result[--index] lands each pair in

@@ -2479,7 +2479,7 @@ public class Expression : Conversion
             int i, j, k, indexMatrix;
 
             MMatrix M1 = (MMatrix)items[0];
-            MMatrix[] MX = new MMatrix[items.Length - 1];
+            MMatrix[] matrices = new MMatrix[items.Length - 1];
 
             int sum = M1.Rows;
 
@@ -2490,11 +2490,11 @@ public class Expression : Conversion
                 if (!(items[i] is MMatrix))
                     throw new SSException((Error)24);
 
-                MX[j] = (MMatrix)items[i];
-                if (M1.Cols != MX[j].Cols)
+                matrices[j] = (MMatrix)items[i];
+                if (M1.Cols != matrices[j].Cols)
                     throw new SSException((Error)24);
 
-                sum += MX[j].Rows;
+                sum += matrices[j].Rows;
 
                 i++;
                 j++;
@@ -2515,14 +2515,14 @@ public class Expression : Conversion
                 }
             }
 
-            for (indexMatrix = 0; indexMatrix < MX.Length; indexMatrix++)
+            for (indexMatrix = 0; indexMatrix < matrices.Length; indexMatrix++)
             {
-                for (j = 0; j < MX[indexMatrix].Rows; j++)
+                for (j = 0; j < matrices[indexMatrix].Rows; j++)
                 {
-                    for (k = 0; k < MX[indexMatrix].Cols; k++)
+                    for (k = 0; k < matrices[indexMatrix].Cols; k++)
                     {
-                        M2[i, k] = MX[indexMatrix][j, k];
-                        if (MX[indexMatrix].Negative)
+                        M2[i, k] = matrices[indexMatrix][j, k];
+                        if (matrices[indexMatrix].Negative)
                             M2[i, k].Negative = !M2[i, k].Negative;
                     }
                     // i runs on across all source matrices, so each one is written below the
@@ -2563,7 +2563,7 @@ public class Expression : Conversion
             int i, j, k, indexMatrix;
 
             MMatrix M1 = (MMatrix)items[0];
-            MMatrix[] MX = new MMatrix[items.Length - 1];
+            MMatrix[] matrices = new MMatrix[items.Length - 1];
 
             int sum = M1.Cols;
 
@@ -2574,11 +2574,11 @@ public class Expression : Conversion
                 if (!(items[i] is MMatrix))
                     throw new SSException((Error)24);
 
-                MX[j] = (MMatrix)items[i];
-                if (M1.Rows != MX[j].Rows)
+                matrices[j] = (MMatrix)items[i];
+                if (M1.Rows != matrices[j].Rows)
                     throw new SSException((Error)24);
 
-                sum += MX[j].Cols;
+                sum += matrices[j].Cols;
 
                 i++;
                 j++;
@@ -2597,13 +2597,13 @@ public class Expression : Conversion
                 }
             }
 
-            for (indexMatrix = 0; indexMatrix < MX.Length; indexMatrix++)
+            for (indexMatrix = 0; indexMatrix < matrices.Length; indexMatrix++)
             {
-                for (i = 0; i < MX[indexMatrix].Cols; i++)
+                for (i = 0; i < matrices[indexMatrix].Cols; i++)
                 {
-                    for (k = 0; k < MX[indexMatrix].Rows; k++)
+                    for (k = 0; k < matrices[indexMatrix].Rows; k++)
                     {
-                        M2[k, j] = MX[indexMatrix].Negative ? -MX[indexMatrix][k, i] : MX[indexMatrix][k, i];
+                        M2[k, j] = matrices[indexMatrix].Negative ? -matrices[indexMatrix][k, i] : matrices[indexMatrix][k, i];
                     }
                     // j is the output column. It carries on from where the first matrix ended.
                     j++;
@@ -2888,7 +2888,7 @@ public class Expression : Conversion
     /// <returns>MItem.</returns>
     private static MItem SimplifyForOperatorMultiplication(MItem item)
     {
-        MItemList MIL = new MItemList();
+        MItemList factors = new MItemList();
         for (int i = 0; i < item.Items.Length; i++)
         {
             MItem I = Simplify(item.Items[i]);
@@ -2902,13 +2902,13 @@ public class Expression : Conversion
                 for (int j = 0; j < I.Items.Length; j++)
                 {
                     I.Items[j].Inverse = !I.Inverse ? I.Items[j].Inverse : !I.Items[j].Inverse;
-                    MIL.Add(I.Items[j]);
+                    factors.Add(I.Items[j]);
                 }
             }
             else
-                MIL.Add(I);
+                factors.Add(I);
         }
-        item.Items = MIL.ToArray();
+        item.Items = factors.ToArray();
 
         SortOperand(ref item);
 

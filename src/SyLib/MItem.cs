@@ -568,7 +568,7 @@ namespace SyLib
         /// <param name="Oper">Предыдущая операция</param>
         /// <param name="args">Аргумент посылки</param>
         /// <returns></returns>
-        private MItemBrackets Recomend(MItem value, MItemBrackets Oper, string args)
+        private MItemBrackets RecommendBrackets(MItem value, MItemBrackets Oper, string args)
         {
             // A None context never adds brackets. Operands and functions get brackets only when
             // signed or inverted.
@@ -775,7 +775,7 @@ namespace SyLib
                         }
                         else
                         {
-                            return this.SetBrackets(Minus + Answer, this.Recomend(this, Oper, OperTxt));
+                            return this.SetBrackets(Minus + Answer, this.RecommendBrackets(this, Oper, OperTxt));
                         }
                     }
                     // !
@@ -815,7 +815,7 @@ namespace SyLib
                             throw new SSException(Error.ErrorNum6_UnknownError);
                         }
                     }
-                    return this.SetBrackets(Minus + this.DisplayInverse(Answer, DispInverse, MItemType.Operator), this.Recomend(this, Oper, OperTxt));
+                    return this.SetBrackets(Minus + this.DisplayInverse(Answer, DispInverse, MItemType.Operator), this.RecommendBrackets(this, Oper, OperTxt));
                 case MItemType.Function:
                     Answer += text + "(" + items[0].ToString(MItemBrackets.None, text, items[0].Inverse);
                     // Добавляем остальные аргументы функции
@@ -826,7 +826,7 @@ namespace SyLib
                         j++;
                     }
                     // ПОСТАНОВКА СКОБОК
-                    return this.SetBrackets(Minus + this.DisplayInverse(Answer, DispInverse, MItemType.Function) + ")", this.Recomend(this, Oper, OperTxt));
+                    return this.SetBrackets(Minus + this.DisplayInverse(Answer, DispInverse, MItemType.Function) + ")", this.RecommendBrackets(this, Oper, OperTxt));
                 case MItemType.Bracket:
                     return this.SetBrackets(Minus + items[0].ToString(MItemBrackets.None, text, DispInverse), MItemBrackets.Visible);
                 case MItemType.Operand:
@@ -834,17 +834,17 @@ namespace SyLib
                     if (this.text == "0")
                     {
                         // ПОСТАНОВКА СКОБОК
-                        return this.SetBrackets(this.text, this.Recomend(this, Oper, OperTxt));
+                        return this.SetBrackets(this.text, this.RecommendBrackets(this, Oper, OperTxt));
                     }
                     else if (this.text == "1")
                     {
                         // ПОСТАНОВКА СКОБОК
-                        return this.SetBrackets(Minus + this.text, this.Recomend(this, Oper, OperTxt));
+                        return this.SetBrackets(Minus + this.text, this.RecommendBrackets(this, Oper, OperTxt));
                     }
                     else
                     {
                         // ПОСТАНОВКА СКОБОК
-                        return this.SetBrackets(Minus + this.DisplayInverse(this.text, DispInverse, MItemType.Operand), this.Recomend(this, Oper, OperTxt));
+                        return this.SetBrackets(Minus + this.DisplayInverse(this.text, DispInverse, MItemType.Operand), this.RecommendBrackets(this, Oper, OperTxt));
                     }
                 default:
                     throw new SSException(Error.ErrorNum6_UnknownError);
@@ -1204,142 +1204,142 @@ namespace SyLib
             // The product's sign is the XOR of the two signs. Both factors are handled unsigned
             // from here on, and the sign is put back at the end or on each early return.
             Boolean Negative = (!(c1.Negative == c2.Negative));
-            MItem NpC1 = c1.GetItemWithOptions(true, false);
-            MItem NpC2 = c2.GetItemWithOptions(true, false);
+            MItem unsignedC1 = c1.GetItemWithOptions(true, false);
+            MItem unsignedC2 = c2.GetItemWithOptions(true, false);
 
             #region Special simplifications
-            if (NpC1 == (MItem)0 || NpC2 == (MItem)0)
+            if (unsignedC1 == (MItem)0 || unsignedC2 == (MItem)0)
             {
                 return (MItem)0;
             }
-            if (NpC1 == (MItem)1)
+            if (unsignedC1 == (MItem)1)
             {
                 // 1 * x = x
-                NpC2.Negative = Negative;
-                return NpC2;
+                unsignedC2.Negative = Negative;
+                return unsignedC2;
             }
-            if (NpC2 == (MItem)1)
+            if (unsignedC2 == (MItem)1)
             {
                 // x * 1 = x
-                NpC1.Negative = Negative;
-                return NpC1;
+                unsignedC1.Negative = Negative;
+                return unsignedC1;
             }
-            // After this swap, if exactly one factor is inverted it is NpC2. So the branches below
-            // only meet the pairs (plain, inverted), (plain, plain) and (inverted, inverted).
-            if (NpC1.Inverse && !NpC2.Inverse)
+            // After this swap, if exactly one factor is inverted it is unsignedC2. So the branches
+            // below only meet the pairs (plain, inverted), (plain, plain) and (inverted, inverted).
+            if (unsignedC1.Inverse && !unsignedC2.Inverse)
             {
-                MItem tmpItem = NpC2;
-                NpC2 = NpC1;
-                NpC1 = tmpItem;
+                MItem tmpItem = unsignedC2;
+                unsignedC2 = unsignedC1;
+                unsignedC1 = tmpItem;
             }
             #endregion
             MItem Result;
-            if (NpC1.Inverse == false && NpC2.Inverse)
+            if (unsignedC1.Inverse == false && unsignedC2.Inverse)
             {
                 MItemList TmpList;
-                if (NpC1.Text == "*" && NpC2.Text == "*")
+                if (unsignedC1.Text == "*" && unsignedC2.Text == "*")
                 {
-                    TmpList = new MItemList(NpC1.Items.Length + NpC2.Items.Length);
+                    TmpList = new MItemList(unsignedC1.Items.Length + unsignedC2.Items.Length);
 
                     int idx = 0;
-                    for (int i = 0; i < NpC1.Items.Length; i++, idx++)
+                    for (int i = 0; i < unsignedC1.Items.Length; i++, idx++)
                     {
-                        TmpList[idx] = NpC1[idx];
+                        TmpList[idx] = unsignedC1[idx];
                     }
-                    for (int i = 0; i < NpC2.Items.Length; i++, idx++)
+                    for (int i = 0; i < unsignedC2.Items.Length; i++, idx++)
                     {
-                        TmpList[idx] = NpC2[i];
-                        // NpC2 is always inverted in this branch, so every factor taken from it
-                        // flips: 1/(a*b) joins the product as the factors 1/a and 1/b. These are
+                        TmpList[idx] = unsignedC2[i];
+                        // unsignedC2 is always inverted in this branch, so every factor taken from
+                        // it flips: 1/(a*b) joins the product as the factors 1/a and 1/b. These are
                         // children of copies made by GetItemWithOptions, so c2 itself is left
                         // untouched.
-                        TmpList[idx].Inverse = NpC2.Inverse ? !TmpList[idx].Inverse : TmpList[idx].Inverse;
+                        TmpList[idx].Inverse = unsignedC2.Inverse ? !TmpList[idx].Inverse : TmpList[idx].Inverse;
                     }
                 }
-                else if (NpC1.Text == "*")
+                else if (unsignedC1.Text == "*")
                 {
-                    TmpList = new MItemList(NpC1.Items.Length + 1);
+                    TmpList = new MItemList(unsignedC1.Items.Length + 1);
 
-                    for (int i = 0; i < NpC1.Items.Length; i++)
+                    for (int i = 0; i < unsignedC1.Items.Length; i++)
                     {
-                        TmpList[i] = NpC1[i];
+                        TmpList[i] = unsignedC1[i];
                     }
                     // The inverted item is appended whole, as one denominator factor.
-                    TmpList[TmpList.Count - 1] = NpC2;
+                    TmpList[TmpList.Count - 1] = unsignedC2;
                 }
-                else if (NpC2.Text == "*")
+                else if (unsignedC2.Text == "*")
                 {
-                    TmpList = new MItemList(NpC2.Items.Length + 1);
+                    TmpList = new MItemList(unsignedC2.Items.Length + 1);
 
-                    TmpList[0] = NpC1;
+                    TmpList[0] = unsignedC1;
                     for (int i = 1; i < TmpList.Count; i++)
                     {
-                        TmpList[i] = NpC2[i - 1];
-                        TmpList[i].Inverse = NpC2.Inverse ? !TmpList[i].Inverse : TmpList[i].Inverse;
+                        TmpList[i] = unsignedC2[i - 1];
+                        TmpList[i].Inverse = unsignedC2.Inverse ? !TmpList[i].Inverse : TmpList[i].Inverse;
                     }
                 }
                 else
                 {
                     // Two plain numbers are reduced in place. For 6 * 1/4, Num=6 and Denom=4 go to
-                    // FractionReduction. NpC2 keeps its Inverse flag, so its new text is still
-                    // read as a denominator.
-                    if (NpC1.IsNumber() && (NpC2.GetItemWithOptions(false, true)).IsNumber())
+                    // FractionReduction. unsignedC2 keeps its Inverse flag, so its new text is
+                    // still read as a denominator.
+                    if (unsignedC1.IsNumber() && (unsignedC2.GetItemWithOptions(false, true)).IsNumber())
                     {
-                        double Num = NpC1.ToNumber();
-                        double Denom = NpC2.GetItemWithOptions(false, true).ToNumber();
+                        double Num = unsignedC1.ToNumber();
+                        double Denom = unsignedC2.GetItemWithOptions(false, true).ToNumber();
 
                         MMath.FractionReduction(ref Num, ref Denom);
 
-                        NpC1.text = MathMethods.NumberToString(Num);
-                        NpC2.text = MathMethods.NumberToString(Denom);
+                        unsignedC1.text = MathMethods.NumberToString(Num);
+                        unsignedC2.text = MathMethods.NumberToString(Denom);
                     }
 
-                    // The pair is kept as a two-factor product with NpC2 still inverted, so a *
-                    // 1/b prints as a/b.
+                    // The pair is kept as a two-factor product with unsignedC2 still inverted, so
+                    // a * 1/b prints as a/b.
                     TmpList = new MItemList(2);
-                    TmpList[0] = NpC1;
-                    TmpList[1] = NpC2;
+                    TmpList[0] = unsignedC1;
+                    TmpList[1] = unsignedC2;
                 }
                 Result = MItem.Create(TmpList.ToArray(), "*", MItemType.Operator, MItemOrigin.BuiltIn, false, false);
             }
-            else if (NpC1.Inverse == false && NpC2.Inverse == false)
+            else if (unsignedC1.Inverse == false && unsignedC2.Inverse == false)
             {
-                if (NpC1.IsNumber() && NpC2.IsNumber())
+                if (unsignedC1.IsNumber() && unsignedC2.IsNumber())
                 {
                     // Signs are taken from c1 and c2 directly here, so the product already carries
                     // the right sign and skips the sign step at the end.
                     return new MItem(MathMethods.NumberToString(c1.ToNumber() * c2.ToNumber()));
                 }
-                if (NpC1.Text == "*" && NpC2.Text == "*")
+                if (unsignedC1.Text == "*" && unsignedC2.Text == "*")
                 {
-                    Result = new MItem(NpC1);
-                    Result.Items = MItem.ItemsAddRange(Result.Items, NpC2.Items);
+                    Result = new MItem(unsignedC1);
+                    Result.Items = MItem.ItemsAddRange(Result.Items, unsignedC2.Items);
                 }
-                else if (NpC1.Text == "*")
+                else if (unsignedC1.Text == "*")
                 {
-                    Result = new MItem(NpC1);
-                    Result.Items = MItem.ItemsAddRange(Result.Items, new MItem[] { NpC2 });
+                    Result = new MItem(unsignedC1);
+                    Result.Items = MItem.ItemsAddRange(Result.Items, new MItem[] { unsignedC2 });
                 }
-                else if (NpC2.Text == "*")
+                else if (unsignedC2.Text == "*")
                 {
-                    Result = new MItem(NpC2);
-                    Result.Items = MItem.ItemsAddRange(Result.Items, new MItem[] { NpC1 });
+                    Result = new MItem(unsignedC2);
+                    Result.Items = MItem.ItemsAddRange(Result.Items, new MItem[] { unsignedC1 });
                 }
                 else
                 {
-                    Result = MItem.Create(new MItem[] { NpC1, NpC2 }, "*", MItemType.Operator, MItemOrigin.BuiltIn, false, false);
+                    Result = MItem.Create(new MItem[] { unsignedC1, unsignedC2 }, "*", MItemType.Operator, MItemOrigin.BuiltIn, false, false);
                 }
             }
-            else if (NpC1.Inverse && NpC2.Inverse)
+            else if (unsignedC1.Inverse && unsignedC2.Inverse)
             {
                 // 1/a * 1/b is formed as 1/(a*b): the plain parts are multiplied and the result is
                 // inverted once.
-                Result = NpC1.GetItemWithOptions(false, true) * NpC2.GetItemWithOptions(false, true);
+                Result = unsignedC1.GetItemWithOptions(false, true) * unsignedC2.GetItemWithOptions(false, true);
                 Result.Inverse = !Result.Inverse;
             }
             else
             {
-                Result = MItem.Create(new MItem[] { NpC1, NpC2 }, "*", MItemType.Operator, MItemOrigin.BuiltIn, false, false);
+                Result = MItem.Create(new MItem[] { unsignedC1, unsignedC2 }, "*", MItemType.Operator, MItemOrigin.BuiltIn, false, false);
             }
             Result.Negative = Negative;
             Result = MMath.NumberSimplifier(Result);
@@ -1451,9 +1451,9 @@ namespace SyLib
             // = 8 with Inverse set, which is 1/8.
             if (c1.GetItemWithOptions(false, true).IsNumber() && c2.IsNumber())
             {
-                MItem TmpModify = new MItem(ioman.MathMethods.NumberToString(Math.Pow(c1.GetItemWithOptions(false, true).ToNumber(), c2.ToNumber())));
-                TmpModify.Inverse = !TmpModify.Inverse;
-                return TmpModify;
+                MItem reciprocal = new MItem(ioman.MathMethods.NumberToString(Math.Pow(c1.GetItemWithOptions(false, true).ToNumber(), c2.ToNumber())));
+                reciprocal.Inverse = !reciprocal.Inverse;
+                return reciprocal;
             }
 
             // Мнимая единица дает циклические значения -1 1 -i i
@@ -1496,77 +1496,77 @@ namespace SyLib
             {
                 // (a^b)^c becomes a^(b*c). An inverted inner power stays inverted: (1/a^b)^c =
                 // 1/a^(b*c). A negative inner power does not take this path.
-                MItem Binder = c1[0] ^ (c1[1] * c2);
+                MItem result = c1[0] ^ (c1[1] * c2);
                 if (c1.Inverse)
                 {
-                    Binder.Inverse = !Binder.Inverse;
+                    result.Inverse = !result.Inverse;
                 }
-                return Binder;
+                return result;
             }
             else if (c1.text == "*")
             {
                 // Создание копии unsigned выражения с унифицированной основой
-                MItem Binder = new MItem(c1);
+                MItem result = new MItem(c1);
                 // A negative product's sign moves onto its first factor, and then each factor is
                 // raised on its own: (-(a*b))^c gives (-a)^c * b^c.
                 if (c1.Negative)
                 {
-                    Binder.Negative = false;
-                    Binder[0].Negative = !Binder[0].Negative;
+                    result.Negative = false;
+                    result[0].Negative = !result[0].Negative;
                 }
                 for (int i = 0; i < c1.Items.Length; i++)
                 {
-                    Binder[i] = Binder[i] ^ c2;
+                    result[i] = result[i] ^ c2;
                 }
-                return Binder;
+                return result;
             }
             // The power node is created with an empty base slot, which the copying constructor
             // keeps as null, and the slot is filled just below. That lets the negative-base case
             // store an unsigned base and the normal case store c1 unchanged.
-            MItem tmpNumb = MItem.Create(new MItem[2] { null, c2 }, "^", MItemType.Operator, MItemOrigin.BuiltIn, false, false);
+            MItem power = MItem.Create(new MItem[2] { null, c2 }, "^", MItemType.Operator, MItemOrigin.BuiltIn, false, false);
             // Для отрицательных оснований (не для всех одинаково обрабатывается)
             // Устанавливаем устойчивый знак.
             if (c1.Negative && c2.IsNumber())
             {
-                tmpNumb[0] = c1.GetItemWithOptions(true, false);
+                power[0] = c1.GetItemWithOptions(true, false);
                 // A negative base with a numeric exponent is stored unsigned. The minus is kept on
                 // the whole power only when the remainder mod 2 is not zero, so (-2)^3 becomes
                 // -(2^3) and (-2)^2 becomes 2^2.
                 if (c2.ToNumber() % 2 != 0)
                 {
-                    tmpNumb.Negative = true;
+                    power.Negative = true;
                 }
             }
             // Обычный слючай.
             else
             {
-                tmpNumb[0] = c1;
+                power[0] = c1;
 
                 #region LG k*LN(x)=LN(x^k)
                 // This rewrites x^(k * 1/ln(x)) as e^k, since x = e^ln(x). The removed factor's
                 // sign moves onto the remaining product. If only one factor is left, it is used on
                 // its own rather than as a one-item product.
-                if (tmpNumb.Text == "^" &&
-                        tmpNumb[1].Type == MItemType.Operator &&
-                        tmpNumb[1].Text == "*")
+                if (power.Text == "^" &&
+                        power[1].Type == MItemType.Operator &&
+                        power[1].Text == "*")
                 {
                     // Выделяем из перемножений значения типа k*LN(x)
-                    for (int i = 0; i < tmpNumb[1].Items.Length; i++)
+                    for (int i = 0; i < power[1].Items.Length; i++)
                     {
-                        if (tmpNumb[1][i].Inverse &&
-                            tmpNumb[1][i].Type == MItemType.Function &&
-                            tmpNumb[1][i].Text == ioman.Function.Ln &&
-                            tmpNumb[1][i][0].MathEqual(tmpNumb[0]))
+                        if (power[1][i].Inverse &&
+                            power[1][i].Type == MItemType.Function &&
+                            power[1][i].Text == ioman.Function.Ln &&
+                            power[1][i][0].MathEqual(power[0]))
                         {
-                            tmpNumb[1].Negative = tmpNumb[1][i].Negative ? !tmpNumb[1].Negative : tmpNumb[1].Negative;
-                            tmpNumb[1].Items = MItem.ItemsRemoveAt(tmpNumb[1].Items, i);
-                            if (tmpNumb[1].Items.Length >= 2)
+                            power[1].Negative = power[1][i].Negative ? !power[1].Negative : power[1].Negative;
+                            power[1].Items = MItem.ItemsRemoveAt(power[1].Items, i);
+                            if (power[1].Items.Length >= 2)
                             {
-                                tmpNumb = (new MItem("e")) ^ tmpNumb[1];
+                                power = (new MItem("e")) ^ power[1];
                             }
                             else
                             {
-                                tmpNumb = (new MItem("e")) ^ tmpNumb[1][0];
+                                power = (new MItem("e")) ^ power[1][0];
                             }
                             break;
                         }
@@ -1578,59 +1578,59 @@ namespace SyLib
                 // At most two passes, e then 10. They stop as soon as the result is no longer a
                 // power. e^(ln x) becomes x, e^(-ln x) becomes 1/x, and e^(k*ln x) becomes x^k;
                 // the same applies to 10 and lg.
-                for (int ch = 0; tmpNumb.Text == "^" && ch < 2; ch++)
+                for (int ch = 0; power.Text == "^" && ch < 2; ch++)
                 {
-                    string x1;
-                    string X2;
+                    string baseText;
+                    string logName;
                     if (ch == 0)
                     {
-                        x1 = "e";
-                        X2 = ioman.Function.Ln;
+                        baseText = "e";
+                        logName = ioman.Function.Ln;
                     }
                     else
                     {
-                        x1 = "10";
-                        X2 = ioman.Function.Lg;
+                        baseText = "10";
+                        logName = ioman.Function.Lg;
                     }
-                    if (!tmpNumb[0].Negative &&
-                        !tmpNumb[0].Inverse &&
-                        tmpNumb[0].Type == MItemType.Operand &&
-                        tmpNumb[0].Text == x1 &&
-                        !tmpNumb[1].Inverse)
+                    if (!power[0].Negative &&
+                        !power[0].Inverse &&
+                        power[0].Type == MItemType.Operand &&
+                        power[0].Text == baseText &&
+                        !power[1].Inverse)
                     {
-                        if (tmpNumb[1].Items.Length == 1 &&
-                            tmpNumb[1].Type == MItemType.Function &&
-                            tmpNumb[1].Text == X2)
+                        if (power[1].Items.Length == 1 &&
+                            power[1].Type == MItemType.Function &&
+                            power[1].Text == logName)
                         {
-                            bool Negative = tmpNumb[1].Negative;
-                            tmpNumb = tmpNumb[1][0];
+                            bool Negative = power[1].Negative;
+                            power = power[1][0];
                             if (Negative)
                             {
                                 // A negated logarithm in the exponent gives the reciprocal: e^(-ln
                                 // x) = 1/x.
-                                tmpNumb.Inverse = !tmpNumb.Inverse;
+                                power.Inverse = !power.Inverse;
                             }
                         }
-                        else if (tmpNumb[1].Type == MItemType.Operator &&
-                            tmpNumb[1].Text == "*")
+                        else if (power[1].Type == MItemType.Operator &&
+                            power[1].Text == "*")
                         {
-                            for (int iter = 0; iter < tmpNumb[1].Items.Length; iter++)
+                            for (int iter = 0; iter < power[1].Items.Length; iter++)
                             {
-                                if (!tmpNumb[1][iter].Inverse &&
-                                    tmpNumb[1][iter].Type == MItemType.Function &&
-                                    tmpNumb[1][iter].Text == X2 && tmpNumb[1][iter].Items.Length == 1)
+                                if (!power[1][iter].Inverse &&
+                                    power[1][iter].Type == MItemType.Function &&
+                                    power[1][iter].Text == logName && power[1][iter].Items.Length == 1)
                                 {
-                                    MItem tmpItem = tmpNumb[1][iter][0];
-                                    tmpNumb[1].Negative = tmpNumb[1][iter].Negative ? !tmpNumb[1].Negative : tmpNumb[1].Negative;
-                                    tmpNumb[1].Items = MItem.ItemsRemoveAt(tmpNumb[1].Items, iter);
-                                    if (tmpNumb[1].Items.Length >= 2)
+                                    MItem tmpItem = power[1][iter][0];
+                                    power[1].Negative = power[1][iter].Negative ? !power[1].Negative : power[1].Negative;
+                                    power[1].Items = MItem.ItemsRemoveAt(power[1].Items, iter);
+                                    if (power[1].Items.Length >= 2)
                                     {
-                                        tmpNumb = tmpItem ^ tmpNumb[1];
+                                        power = tmpItem ^ power[1];
                                     }
                                     else
                                     {
                                         // The one factor left takes the product's sign.
-                                        tmpNumb = tmpItem ^ (tmpNumb[1].Negative ? -tmpNumb[1][0] : tmpNumb[1][0]);
+                                        power = tmpItem ^ (power[1].Negative ? -power[1][0] : power[1][0]);
                                     }
                                     break;
                                 }
@@ -1640,7 +1640,7 @@ namespace SyLib
                 }
                 #endregion
             }
-            return tmpNumb;
+            return power;
         }
         /// <summary>
         /// Проверка на эквивалентность

@@ -124,7 +124,7 @@ namespace SyLib
             return MItem.Create(item.Items, "*", MItemType.Operator, item.Origin, item.Negative, item.Inverse);
         }
 
-        private static MItem GroupOpertors(MItem item)
+        private static MItem GroupOperators(MItem item)
         {
             MItem clone = item;
             if (clone.Type == MItemType.Operator)
@@ -178,7 +178,7 @@ namespace SyLib
             // Children are grouped after the parent, so operands spliced in by flattening are
             // processed as well.
             for (int i = 0; i < clone.Items.Count; i++)
-                clone[i] = GroupOpertors(clone[i]);
+                clone[i] = GroupOperators(clone[i]);
             return clone;
         }
 
@@ -211,7 +211,7 @@ namespace SyLib
             // Roots are turned into powers before grouping, so grouping sees the resulting power
             // nodes.
             MItem clone = ReplacementFunction(item);
-            return GroupOpertors(clone);
+            return GroupOperators(clone);
         }
     }
 }

@@ -106,7 +106,7 @@ namespace TalviMex.Math.Symbolic
         /// Lists the terms of a sum, giving the negated sum's sign to each term; any other item
         /// becomes a one-element list.
         /// </summary>
-        private static void CreateRightList(MItem item, out List<MItem> list)
+        private static void CreateTermList(MItem item, out List<MItem> list)
         {
             if (item.Type == TermType.FunctionDefined
                 && item.Text == "+" && !item.Inverse)
@@ -131,12 +131,12 @@ namespace TalviMex.Math.Symbolic
             if (value.Text == "*")
             {
                 List<MItem> tList;
-                CreateRightList(value[0], out tList);
+                CreateTermList(value[0], out tList);
                 List<MItem> t1List;
                 {
                     for (int i = 1; i < value.Items.Length; i++)
                     {
-                        CreateRightList(value[i], out t1List);
+                        CreateTermList(value[i], out t1List);
                         // Distributes the product over sums; the result has one term per pair,
                         // e.g. (a+b)(c+d) gives four terms, each simplified at once.
                         int tCount = tList.Count * t1List.Count;

@@ -1074,7 +1074,7 @@ namespace TalviMex.Math.Symbolic
         /// always keeps them. Operands, functions and operators with priority 8–10 need none,
         /// except under "^" in the Invisible case.
         /// </summary>
-        private MItemBrackets Recomend(MItem value, MItemBrackets Oper, string args)
+        private MItemBrackets RecommendBrackets(MItem value, MItemBrackets Oper, string args)
         {
             if (Oper == MItemBrackets.None)
                 return MItemBrackets.None;
@@ -1213,10 +1213,10 @@ namespace TalviMex.Math.Symbolic
                             output += tempOut + "/" + tempMul;
 
                         // Under "/" or "^" the parent's bracket request is used as given, without
-                        // the Recomend relaxation.
+                        // the RecommendBrackets relaxation.
                         if (OperTxt == "/" || OperTxt == "^")
                             return SetBrackets(Negative + output, Oper);
-                        return SetBrackets(Negative + output, Recomend(this, Oper, OperTxt));
+                        return SetBrackets(Negative + output, RecommendBrackets(this, Oper, OperTxt));
                     }
                     // args ! args
                     else if (Text == "!")
@@ -1243,13 +1243,13 @@ namespace TalviMex.Math.Symbolic
                     }
                     else
                         throw new Manager.EvaluationException(Manager.Error.INTERNAL);
-                    return SetBrackets(Negative + DisplayInverse(output, DispInverse, Manager.TermType.Operator), Recomend(this, Oper, OperTxt));
+                    return SetBrackets(Negative + DisplayInverse(output, DispInverse, Manager.TermType.Operator), RecommendBrackets(this, Oper, OperTxt));
                 // function(args)
                 case Manager.TermType.Function:
                     output = output + Text + "(" + items[0].ToString(MItemBrackets.None, Text, items[0].Inverse);
                     for (int i = 1, ic = Items.Length; i < ic; i++)
                         output += Manager.GlobalParams.ArgumentsSeparator + items[i].ToString(MItemBrackets.None, Text, items[i].Inverse);
-                    return SetBrackets(Negative + DisplayInverse(output, DispInverse, Manager.TermType.Function) + ")", Recomend(this, Oper, OperTxt));
+                    return SetBrackets(Negative + DisplayInverse(output, DispInverse, Manager.TermType.Function) + ")", RecommendBrackets(this, Oper, OperTxt));
                 // (args)
                 case Manager.TermType.Bracket:
                     return SetBrackets(Negative + items[0].ToString(MItemBrackets.None, Text, DispInverse), MItemBrackets.Visible);
@@ -1257,9 +1257,9 @@ namespace TalviMex.Math.Symbolic
                 case Manager.TermType.Operand:
                     // Zero is printed with no sign, so "-0" never appears. Quoted strings skip the
                     // replacement of the system decimal symbol with the display symbol.
-                    if (text == "0") return SetBrackets(text, Recomend(this, Oper, OperTxt));
-                    else if (text == "1") return SetBrackets(Negative + text, Recomend(this, Oper, OperTxt));
-                    else return SetBrackets(Negative + DisplayInverse((text[0] == '"') ? text : text.Replace(Manager.GlobalParams.DecimalSymbolSystem, Manager.GlobalParams.DecimalSymbol), DispInverse, Manager.TermType.Operand), Recomend(this, Oper, OperTxt));
+                    if (text == "0") return SetBrackets(text, RecommendBrackets(this, Oper, OperTxt));
+                    else if (text == "1") return SetBrackets(Negative + text, RecommendBrackets(this, Oper, OperTxt));
+                    else return SetBrackets(Negative + DisplayInverse((text[0] == '"') ? text : text.Replace(Manager.GlobalParams.DecimalSymbolSystem, Manager.GlobalParams.DecimalSymbol), DispInverse, Manager.TermType.Operand), RecommendBrackets(this, Oper, OperTxt));
                 default:
                     throw new Manager.EvaluationException(Manager.Error.INTERNAL);
             }
